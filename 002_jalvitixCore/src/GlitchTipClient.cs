@@ -44,9 +44,7 @@ namespace jalvitix.Core
                 // The project id is everything after the first slash of the path, so a DSN with
                 // extra path segments yields an id containing slashes.
                 _projectId = uri.AbsolutePath.TrimStart('/');
-                // The port is not carried into the store URL, so a DSN on a non-default port posts
-                // to the scheme's default port.
-                _storeUrl = $"{uri.Scheme}://{uri.Host}/api/{_projectId}/store/";
+                _storeUrl = $"{uri.Scheme}://{uri.Authority}/api/{_projectId}/store/";
                 
                 Trace.WriteLine($"[GlitchTip] Initialized: StoreURL={_storeUrl}, ProjectId={_projectId}");
             }

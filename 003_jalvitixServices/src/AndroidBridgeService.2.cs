@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using jalvitix.Core;
 using jalvitix.Core.Models;
-using jalvitix.Core.Services;
 
 namespace jalvitix.Services
 {

@@ -107,11 +107,11 @@ namespace jalvitix.Services
                         // Notifica o HomePage para capturar o config para o botão Conectar
                         OnVpnConfigUsed?.Invoke(configJson);
 
-                        await _vpnService.ConnectAsync(configJson);
-                        // IsRunning is read right after ConnectAsync returns. A false value is
+                        await _vpnService.StartAsync(configJson);
+                        // IsXrayRunning is read right after StartAsync returns. A false value is
                         // reported as "Testando..." rather than as an error, so the page treats it
                         // as still pending.
-                        bool running = _vpnService.IsRunning;
+                        bool running = _vpnService.IsXrayRunning;
 
                         _messenger.SendToWeb(new
                         {
@@ -139,7 +139,8 @@ namespace jalvitix.Services
                     {
                         // A missing link is passed as an empty string; how StartAsync treats it
                         // decides the reported status.
-                        var ok = await _vpnService.StartAsync(payload.RawLink ?? "");
+                        await _vpnService.StartAsync(payload.RawLink ?? "");
+                        var ok = _vpnService.IsConnected;
                         _messenger.SendToWeb(new
                         {
                             type = "vpn-status-change",
@@ -218,7 +219,7 @@ namespace jalvitix.Services
                         // A 1% progress message is sent first so the page shows activity while the
                         // release check runs, before any byte counts exist.
                         _messenger.SendToWeb(new { type = "download-progress", stage = "CLI Xray", percentage = 1, detail = "Buscando release upstream" });
-                        var coreRelease = await _xrayUpdateService.CheckForUpdatesAsync();
+                        var coreRelease = await _xrayUpdateService.GetLatestReleaseAsync();
 
                         // The progress callback sends straight to the page for every report.
                         // Progress<T> posts to the context captured here, and because

@@ -481,7 +481,7 @@ namespace jalvitix.Services
                         {
                             Trace.WriteLine($"[VpnService] AI balancer config failed ({xrayError}); retrying with deterministic proxy fallback");
                             var fallbackStart = await Task.Run(() => LibXrayWrapper.RunXrayFromJSON(_datDir, fallbackConfig.Config, "vpn"));
-                            if (fallbackStart.Success)
+                            if (fallbackStart.success)
                             {
                                 success = true;
                                 activeBalancerMode = false;
@@ -490,7 +490,7 @@ namespace jalvitix.Services
                             }
                             else
                             {
-                                xrayError = fallbackStart.Error ?? xrayError;
+                                xrayError = fallbackStart.error ?? xrayError;
                             }
                         }
                     }

@@ -372,13 +372,13 @@ namespace jalvitix.Services
 
                 var built = UnifiedXrayManager.Instance.BuildActiveProxyConfiguration(
                     descriptors, _activeServerId ?? _currentServerId, _datDir);
-                if (string.IsNullOrWhiteSpace(built.configJson))
+                if (string.IsNullOrWhiteSpace(built.Config))
                 {
                     Trace.WriteLine($"[VpnService] Routing rebuild skipped: no valid config ({reason})");
                     return;
                 }
 
-                Trace.WriteLine($"[VpnService] Rebuilding active routing ({reason}), balancer={built.usingBalancer}");
+                Trace.WriteLine($"[VpnService] Rebuilding active routing ({reason}), balancer={built.UseBalancer}");
 
                 // Order matters: stats stop before the core stops so the timers do not sample a
                 // core that is shutting down, and _xrayRunning is cleared so IsConnected reports
@@ -391,7 +391,7 @@ namespace jalvitix.Services
                 await Task.Delay(300).ConfigureAwait(false);
 
                 var (ok, error) = await Task.Run(() =>
-                    LibXrayWrapper.RunXrayFromJSON(_datDir!, built.configJson, "vpn")).ConfigureAwait(false);
+                    LibXrayWrapper.RunXrayFromJSON(_datDir!, built.Config, "vpn")).ConfigureAwait(false);
                 if (!ok)
                 {
                     CrashLogger.LogError($"Active routing rebuild failed ({reason}): {error}",
@@ -429,7 +429,7 @@ namespace jalvitix.Services
                     action = "getStatus",
                     status = "connected",
                     fallback = true,
-                    balancer = built.usingBalancer
+                    balancer = built.UseBalancer
                 });
             }
             catch (Exception ex)

@@ -10,7 +10,7 @@ namespace jalvitix.Services
     /// <summary>
     /// Xray-core update checker (GitHub releases)
     /// </summary>
-    public class XrayUpdateService
+    public partial class XrayUpdateService
     {
         /// <summary>
         /// Must stay equal to the version reported by XrayCoreService.GetVersion, or update checks
@@ -220,7 +220,7 @@ namespace jalvitix.Services
     /// <summary>
     /// GitHub release information
     /// </summary>
-    public class GitHubRelease
+    public partial class GitHubRelease
     {
         [JsonProperty("tag_name")]
         public string? TagName { get; set; }

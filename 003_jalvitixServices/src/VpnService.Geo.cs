@@ -1,0 +1,10 @@
+using System;
+using System.Threading.Tasks;
+
+namespace jalvitix.Services
+{
+    public partial class VpnService
+    {
+        private Task DownloadGeoFilesAsync() => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,3 @@
+/* placeholder */
+#include <stdlib.h>
+char *CGoXrayVersion(void) { return NULL; }
