@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using jalvitix.Core.Models;
 
@@ -13,7 +14,12 @@ namespace jalvitix.Services
 
         private Task<bool> IsLocalTcpPortAcceptingAsync(int port, int timeoutMs) => throw new NotImplementedException();
 
-        private static bool IsFileValid(string path) => throw new NotImplementedException();
+        /// <summary>A geo file counts only when it exists and is at least MinGeoFileSize long.</summary>
+        private static bool IsFileValid(string path)
+        {
+            var info = new FileInfo(path);
+            return info.Exists && info.Length >= MinGeoFileSize;
+        }
 
         private static string EnableStatsInConfig(string configJson) => throw new NotImplementedException();
 

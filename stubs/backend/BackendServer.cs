@@ -26,13 +26,17 @@ namespace jalvitix.Backend
                 probe.Stop();
             }
             Url = $"http://127.0.0.1:{port}";
-            _routes["GET /mirrors"] = _ => Json(new[] { Url });
+            Mirrors = new List<string> { Url };
+            _routes["GET /mirrors"] = _ => Json(Mirrors);
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = Task.Run(ServeAsync);
         }
 
         public string Url { get; }
+
+        /// <summary>The mirror list that GET /mirrors answers; this server alone at start.</summary>
+        public List<string> Mirrors { get; set; }
 
         private static (int, string, byte[]) Json(object value) =>
             (200, "application/json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value)));
