@@ -109,6 +109,7 @@ public partial class App : Application
             Shutdown();
             return;
         }
+        RegisterDeepLinkProtocol();
         // Deep links that come in before the window exists are queued here and replayed by
         // RegisterMainWindow.
         foreach (var deepLink in deepLinks)
