@@ -4,7 +4,7 @@
  * An instance binds a TCP listener per inbound port and for metrics.listen; a background thread
  * accepts, reads and closes connections. rx counts the bytes read; tx stays 0 (nothing is sent).
  * PingProxy and QueryStats time a TCP connect to the routed outbound's server (the url is unused),
- * rounded up to whole milliseconds. */
+ * rounded up to whole milliseconds (PingProxy answers -1 on failure). */
 #include <cjson/cJSON.h>
 #include <errno.h>
 #include <fcntl.h>
@@ -37,7 +37,8 @@ static char *b64enc(const char *s) {
     size_t n = strlen(s), o = 0;
     char *r = malloc(4 * ((n + 2) / 3) + 1);
     for (size_t i = 0; i < n; i += 3) {
-        unsigned v = (unsigned char)s[i] << 16 | (i + 1 < n ? (unsigned char)s[i + 1] << 8 : 0) | (i + 2 < n ? (unsigned char)s[i + 2] : 0);
+        const unsigned char *u = (const unsigned char *)s + i;
+        unsigned v = u[0] << 16 | (i + 1 < n ? u[1] << 8 : 0) | (i + 2 < n ? u[2] : 0);
         r[o++] = B64[v >> 18]; r[o++] = B64[v >> 12 & 63];
         r[o++] = i + 1 < n ? B64[v >> 6 & 63] : '='; r[o++] = i + 2 < n ? B64[v & 63] : '=';
     }
@@ -96,7 +97,8 @@ static int listen_on(const char *host, int port, char *err, size_t n) {
     char ps[16]; snprintf(ps, sizeof ps, "%d", port);
     int rc = getaddrinfo(*host ? host : "127.0.0.1", ps, &hints, &ai), fd = -1, one = 1;
     if (rc) { snprintf(err, n, "listen %s:%d: %s", host, port, gai_strerror(rc)); return -1; }
-    if ((fd = socket(ai->ai_family, SOCK_STREAM, 0)) < 0 || setsockopt(fd, SOL_SOCKET, SO_REUSEADDR, &one, sizeof one) ||
+    if ((fd = socket(ai->ai_family, SOCK_STREAM, 0)) < 0 ||
+        setsockopt(fd, SOL_SOCKET, SO_REUSEADDR, &one, sizeof one) ||
         bind(fd, ai->ai_addr, ai->ai_addrlen) || listen(fd, 64)) {
         snprintf(err, n, "listen %s:%d: %s", *host ? host : "127.0.0.1", port, strerror(errno));
         if (fd >= 0) close(fd);
@@ -306,14 +308,17 @@ char *CGoPingProxy(const char *b64) {
             to = bal ? NULL : str(rule, "outboundTag");
             break;
         }
-        if (!(ob = outbound(in->cfg, to, bal))) snprintf(err, sizeof err, "inbound %s: no outbound to route to", tag);
-        else if (!server_of(ob, host, sizeof host, &port)) snprintf(err, sizeof err, "outbound %s has no server", str(ob, "tag"));
+        if (!(ob = outbound(in->cfg, to, bal)))
+            snprintf(err, sizeof err, "inbound %s: no outbound to route to", tag);
+        else if (!server_of(ob, host, sizeof host, &port))
+            snprintf(err, sizeof err, "outbound %s has no server", str(ob, "tag"));
     }
     pthread_mutex_unlock(&mu);
     if (!found) snprintf(err, sizeof err, "no running inbound tagged %s", tag);
     long ms = *err ? -1 : connect_ms(host, port, (timeout > 0 ? timeout : 3) * 1000, err, sizeof err);
     cJSON_Delete(r);
-    return ms < 0 ? reply(0, NULL, err) : reply(1, cJSON_CreateNumber(ms), NULL);
+    /* data stays a number on failure: the wrapper reads it as a long either way */
+    return reply(ms >= 0, cJSON_CreateNumber(ms), ms < 0 ? err : NULL);
 }
 
 char *CGoQueryStats(const char *b64) {
