@@ -4,7 +4,7 @@
  * An instance binds a TCP listener per inbound port and for metrics.listen; a background thread
  * accepts, reads and closes connections. rx counts the bytes read; tx stays 0 (nothing is sent).
  * PingProxy and QueryStats time a TCP connect to the routed outbound's server (the url is unused),
- * rounded up to whole milliseconds (PingProxy answers -1 on failure). */
+ * rounded up to whole milliseconds (PingProxy answers -1 on failure; QueryStats waits 3 s each). */
 #include <cjson/cJSON.h>
 #include <errno.h>
 #include <fcntl.h>
