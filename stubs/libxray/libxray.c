@@ -108,7 +108,7 @@ static int listen_on(const char *host, int port, char *err, size_t n) {
     return fd;
 }
 
-/* Polls the wake pipe, the listeners and the accepted clients: accept, read (counted), close. */
+/* Polls the wake pipe, the listeners and the accepted clients: accept, read once (counted), close. */
 static void *serve(void *arg) {
     inst *in = arg;
     struct pollfd p[MAXFDS + 1];
@@ -128,7 +128,7 @@ static void *serve(void *arg) {
             }
             char buf[4096];
             ssize_t r = read(p[i].fd, buf, sizeof buf);
-            if (r > 0) { __atomic_add_fetch(&in->rx, r, __ATOMIC_RELAXED); continue; }
+            if (r > 0) __atomic_add_fetch(&in->rx, r, __ATOMIC_RELAXED);
             close(p[i].fd);
             p[i] = p[--n];
         }
