@@ -165,13 +165,13 @@ namespace jalvitix.Services
         }
 
         /// <summary>
-        /// Fetches the geo-IP endpoint through the local HTTP proxy up to attempts times, 1 s
-        /// apart; success means the reply named an IP.
+        /// Fetches the geo-IP endpoint through the local HTTP proxy up to attempts times (3 s
+        /// each, 1 s apart); success means the reply named an IP.
         /// </summary>
         private async Task<(bool Success, string? Ip, string? Error)> WaitForProxyConnectivityAsync(string? endpoint, int attempts)
         {
             string? lastError = null;
-            using var client = CreateLocalProxyHttpClient();
+            using var client = CreateLocalProxyHttpClient(3);
             for (var attempt = 1; attempt <= attempts; attempt++)
             {
                 try
@@ -187,7 +187,7 @@ namespace jalvitix.Services
                 }
                 catch (Exception ex)
                 {
-                    lastError = ex.GetBaseException().Message;
+                    lastError = ex.Message;
                 }
 
                 Trace.WriteLine($"[VpnService] Proxy probe {attempt}/{attempts} failed: {lastError}");
@@ -278,6 +278,11 @@ namespace jalvitix.Services
         /// </summary>
         private Task ConfigureSystemProxyAsync()
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                throw new PlatformNotSupportedException("The system proxy lives in the Windows registry");
+            }
+
             using (var key = Registry.CurrentUser.OpenSubKey(InternetSettingsKey, true)
                 ?? throw new InvalidOperationException("Internet Settings key not found"))
             {
@@ -302,6 +307,11 @@ namespace jalvitix.Services
         /// </summary>
         private Task RestoreSystemProxyAsync()
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                throw new PlatformNotSupportedException("The system proxy lives in the Windows registry");
+            }
+
             using (var key = Registry.CurrentUser.OpenSubKey(InternetSettingsKey, true))
             {
                 if (key == null)
@@ -355,11 +365,10 @@ namespace jalvitix.Services
             {
                 do
                 {
-                    var connected = IsConnected;
                     string? ip = null, country = null, city = null, error = null;
                     try
                     {
-                        using var client = connected ? CreateLocalProxyHttpClient() : CreateReportHttpClient();
+                        using var client = IsConnected ? CreateLocalProxyHttpClient(5) : CreateReportHttpClient();
                         (ip, country, city) = await FetchGeoIpAsync(client, _geoIpEndpoint).ConfigureAwait(false);
                         if (!string.IsNullOrEmpty(ip))
                         {
@@ -372,14 +381,14 @@ namespace jalvitix.Services
                     }
                     catch (Exception ex)
                     {
-                        error = ex.GetBaseException().Message;
+                        error = ex.Message;
                         Trace.WriteLine("[VpnService] Connection info fetch failed: " + error);
                     }
 
                     _messenger?.SendToWeb("NativeApp", new
                     {
                         type = "connection-info",
-                        connected,
+                        connected = IsConnected,
                         ip,
                         country,
                         city,
@@ -395,10 +404,10 @@ namespace jalvitix.Services
             }
         }
 
-        private static HttpClient CreateLocalProxyHttpClient()
+        private static HttpClient CreateLocalProxyHttpClient(int timeoutSeconds)
         {
             var handler = new HttpClientHandler { Proxy = new WebProxy($"http://{ProxyHost}:{ProxyPortHttp}"), UseProxy = true };
-            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
+            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeoutSeconds) };
             client.DefaultRequestHeaders.Add("User-Agent", GetUserAgent());
             return client;
         }
