@@ -129,10 +129,16 @@ namespace jalvitix.Services
             {
                 var config = JObject.Parse(configJson);
                 config["stats"] ??= new JObject();
-                var policy = config["policy"] as JObject ?? new JObject();
-                config["policy"] = policy;
-                var system = policy["system"] as JObject ?? new JObject();
-                policy["system"] = system;
+                if (config["policy"] is not JObject policy)
+                {
+                    config["policy"] = policy = new JObject();
+                }
+
+                if (policy["system"] is not JObject system)
+                {
+                    policy["system"] = system = new JObject();
+                }
+
                 system["statsInboundUplink"] = true;
                 system["statsInboundDownlink"] = true;
                 system["statsOutboundUplink"] = true;
