@@ -18,27 +18,19 @@ namespace jalvitix.Services
     public partial class VpnService
     {
         private const string InternetSettingsKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-        private const string BalancerMetricsEndpoint = "127.0.0.1:49227";
         private const int SessionStatsIntervalMs = 1000;
-        private const int SessionPingIntervalMs = 10000;
         private const int BalancerRecoveryIntervalMs = 15000;
         private static readonly TimeSpan BalancerRecoveryCooldown = TimeSpan.FromSeconds(60);
 
         /// <summary>
-        /// Stops session stats, balancer recovery and the "vpn" core instance, waits for the HTTP
-        /// port to close and restores the system proxy. A restore failure (always off Windows) is
-        /// logged, never thrown. Raises the state change only when the core was running.
+        /// Stops stats, balancer recovery and the "vpn" instance, waits for the HTTP port to close
+        /// and restores the system proxy; a restore failure (always off Windows) is only logged.
         /// </summary>
         public async Task StopAsync()
         {
             var wasRunning = _xrayRunning;
             StopSessionStats();
             StopBalancerRecovery();
-            lock (_statsLock)
-            {
-                _sessionStartTime = 0;
-            }
-
             try
             {
                 if (LibXrayWrapper.GetXrayState("vpn"))
@@ -56,7 +48,6 @@ namespace jalvitix.Services
             _activeBalancerMode = false;
             var portClosed = await WaitForLocalTcpPortClosedAsync(ProxyPortHttp, 2000).ConfigureAwait(false);
             Trace.WriteLine($"[VpnService] Port {ProxyPortHttp} closed after stop={portClosed}");
-
             try
             {
                 await RestoreSystemProxyAsync().ConfigureAwait(false);
@@ -74,7 +65,7 @@ namespace jalvitix.Services
             }
         }
 
-        /// <summary>Polls until nothing accepts on the local port; false when still open at the timeout.</summary>
+        /// <summary>False when the port still accepts at the timeout.</summary>
         internal async Task<bool> WaitForLocalTcpPortClosedAsync(int port, int timeoutMs)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -106,22 +97,11 @@ namespace jalvitix.Services
             }
         }
 
-        /// <summary>A geo file counts only when it exists and has at least MinGeoFileSize bytes.</summary>
-        internal static bool IsFileValid(string path)
-        {
-            try
-            {
-                return File.Exists(path) && new FileInfo(path).Length >= MinGeoFileSize;
-            }
-            catch
-            {
-                return false;
-            }
-        }
+        internal static bool IsFileValid(string path) => File.Exists(path) && new FileInfo(path).Length >= MinGeoFileSize;
 
         /// <summary>
-        /// Turns on the core's traffic counters ("stats" and the policy.system flags) so
-        /// GetXrayStats has data; other settings are kept. Unparsable JSON is returned unchanged.
+        /// Turns on the core's traffic counters ("stats", policy.system flags), keeping the rest;
+        /// unparsable JSON is returned unchanged.
         /// </summary>
         internal static string EnableStatsInConfig(string configJson)
         {
@@ -139,10 +119,11 @@ namespace jalvitix.Services
                     policy["system"] = system = new JObject();
                 }
 
-                system["statsInboundUplink"] = true;
-                system["statsInboundDownlink"] = true;
-                system["statsOutboundUplink"] = true;
-                system["statsOutboundDownlink"] = true;
+                foreach (var flag in new[] { "statsInboundUplink", "statsInboundDownlink", "statsOutboundUplink", "statsOutboundDownlink" })
+                {
+                    system[flag] = true;
+                }
+
                 return config.ToString(Formatting.Indented);
             }
             catch (Exception ex)
@@ -153,25 +134,10 @@ namespace jalvitix.Services
         }
 
         /// <summary>Stops a "vpn" instance still holding the balancer's metrics port.</summary>
-        private async Task TryStopStaleVpnInstanceAsync()
-        {
-            try
-            {
-                if (LibXrayWrapper.GetXrayState("vpn"))
-                {
-                    Trace.WriteLine("[VpnService] Stopping stale vpn instance");
-                    await Task.Run(() => LibXrayWrapper.StopXray("vpn")).ConfigureAwait(false);
-                    _xrayRunning = false;
-                }
-            }
-            catch (Exception ex)
-            {
-                CrashLogger.LogException(ex, "VpnService.TryStopStaleVpnInstanceAsync");
-            }
-        }
+        private Task TryStopStaleVpnInstanceAsync() => StopVpnInstanceForRetryAsync();
 
         /// <summary>
-        /// Fetches the geo-IP endpoint through the local HTTP proxy up to attempts times (3 s
+        /// Fetches the geo-IP endpoint through the local HTTP proxy, up to attempts times (3 s
         /// each, 1 s apart); success means the reply named an IP.
         /// </summary>
         private async Task<(bool Success, string? Ip, string? Error)> WaitForProxyConnectivityAsync(string? endpoint, int attempts)
@@ -206,31 +172,20 @@ namespace jalvitix.Services
             return (false, null, lastError);
         }
 
-        /// <summary>Pings through the local "http" inbound; a success is counted as a ping sample.</summary>
+        /// <summary>Pings through the local "http" inbound; a success counts as a ping sample.</summary>
         private async Task<bool> ProbeProxyConnectivityAsync(int timeoutSeconds)
         {
-            try
+            var (success, latency, error) = await Task.Run(() => LibXrayWrapper.PingProxy("http", timeoutSeconds)).ConfigureAwait(false);
+            Trace.WriteLine($"[VpnService] Proxy ping: success={success}, latency={latency}, error={error}");
+            if (success)
             {
-                var (success, latency, error) = await Task.Run(() => LibXrayWrapper.PingProxy("http", timeoutSeconds)).ConfigureAwait(false);
-                Trace.WriteLine($"[VpnService] Proxy ping: success={success}, latency={latency}, error={error}");
-                if (success)
-                {
-                    ReportPing((int)latency);
-                }
+                ReportPing((int)latency);
+            }
 
-                return success;
-            }
-            catch (Exception ex)
-            {
-                CrashLogger.LogException(ex, "VpnService.ProbeProxyConnectivityAsync");
-                return false;
-            }
+            return success;
         }
 
-        /// <summary>
-        /// Replaces the running balancer with the first single server's config; the error is
-        /// returned when no config can be built or the core does not start.
-        /// </summary>
+        /// <summary>Restarts "vpn" on the first single server's config in place of the balancer.</summary>
         private async Task<(bool Started, string? Error)> TryStartDeterministicProxyFallbackAsync(IReadOnlyList<ServerDescriptor> descriptors, string datDir)
         {
             try
@@ -244,15 +199,9 @@ namespace jalvitix.Services
 
                 await StopVpnInstanceForRetryAsync().ConfigureAwait(false);
                 var (ok, error) = await Task.Run(() => LibXrayWrapper.RunXrayFromJSON(datDir, built.Config, "vpn")).ConfigureAwait(false);
-                if (!ok)
-                {
-                    Log($"Xray: deterministic proxy fallback failed: {error}");
-                    return (false, error ?? "Proxy fallback start failed");
-                }
-
-                _xrayRunning = true;
-                Log("Xray: deterministic proxy fallback started");
-                return (true, null);
+                _xrayRunning = ok;
+                Log(ok ? "Xray: deterministic proxy fallback started" : $"Xray: deterministic proxy fallback failed: {error}");
+                return (ok, ok ? null : error);
             }
             catch (Exception ex)
             {
@@ -261,36 +210,22 @@ namespace jalvitix.Services
             }
         }
 
-        /// <summary>Stops "vpn" so it can be started again; the system proxy is left as it is.</summary>
+        /// <summary>Stops "vpn" so it can start again; the system proxy is left as it is.</summary>
         private async Task StopVpnInstanceForRetryAsync()
         {
-            try
-            {
-                await Task.Run(() => LibXrayWrapper.StopXray("vpn")).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                CrashLogger.LogException(ex, "VpnService.StopVpnInstanceForRetryAsync");
-            }
-
+            var (ok, error) = await Task.Run(() => LibXrayWrapper.StopXray("vpn")).ConfigureAwait(false);
             _xrayRunning = false;
             var portClosed = await WaitForLocalTcpPortClosedAsync(ProxyPortHttp, 1500).ConfigureAwait(false);
-            Trace.WriteLine($"[VpnService] vpn instance stopped for retry, port {ProxyPortHttp} closed={portClosed}");
+            Trace.WriteLine($"[VpnService] vpn stopped for retry: {(ok ? "ok" : error)}, port {ProxyPortHttp} closed={portClosed}");
         }
 
         /// <summary>
         /// Points the Windows system proxy at the local HTTP inbound. The user's values are saved
-        /// once, so a reconnect does not save our own settings over them. Throws off Windows.
+        /// once until restored, so a reconnect keeps them. Throws off Windows.
         /// </summary>
         private Task ConfigureSystemProxyAsync()
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                throw new PlatformNotSupportedException("The system proxy lives in the Windows registry");
-            }
-
-            using (var key = Registry.CurrentUser.OpenSubKey(InternetSettingsKey, true)
-                ?? throw new InvalidOperationException("Internet Settings key not found"))
+            using (var key = OpenInternetSettings())
             {
                 if (_savedProxyEnable == null)
                 {
@@ -307,43 +242,24 @@ namespace jalvitix.Services
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// Puts back the saved proxy values; with nothing saved, only our own proxy entry is
-        /// switched off. Throws off Windows.
-        /// </summary>
+        /// <summary>Puts back the saved proxy values, if any. Throws off Windows.</summary>
         private Task RestoreSystemProxyAsync()
         {
-            if (!OperatingSystem.IsWindows())
+            using (var key = OpenInternetSettings())
             {
-                throw new PlatformNotSupportedException("The system proxy lives in the Windows registry");
-            }
-
-            using (var key = Registry.CurrentUser.OpenSubKey(InternetSettingsKey, true))
-            {
-                if (key == null)
+                if (_savedProxyEnable == null)
                 {
                     return Task.CompletedTask;
                 }
 
-                if (_savedProxyEnable != null)
+                key.SetValue("ProxyEnable", _savedProxyEnable.Value, RegistryValueKind.DWord);
+                if (_savedProxyServer != null)
                 {
-                    key.SetValue("ProxyEnable", _savedProxyEnable.Value, RegistryValueKind.DWord);
-                    if (_savedProxyServer != null)
-                    {
-                        key.SetValue("ProxyServer", _savedProxyServer, RegistryValueKind.String);
-                    }
-                    else
-                    {
-                        key.DeleteValue("ProxyServer", false);
-                    }
-                }
-                else if ((key.GetValue("ProxyServer") as string)?.Contains($"{ProxyHost}:{ProxyPortHttp}") == true)
-                {
-                    key.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);
+                    key.SetValue("ProxyServer", _savedProxyServer, RegistryValueKind.String);
                 }
                 else
                 {
-                    return Task.CompletedTask;
+                    key.DeleteValue("ProxyServer", false);
                 }
             }
 
@@ -354,10 +270,20 @@ namespace jalvitix.Services
             return Task.CompletedTask;
         }
 
+        private static RegistryKey OpenInternetSettings()
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                throw new PlatformNotSupportedException("The system proxy lives in the Windows registry");
+            }
+
+            return Registry.CurrentUser.OpenSubKey(InternetSettingsKey, true)
+                ?? throw new InvalidOperationException("Internet Settings key not found");
+        }
+
         /// <summary>
-        /// Sends the IP and location to the page, fetched through the tunnel when connected. One
-        /// fetch runs at a time: a call during a fetch makes that fetch run once more instead.
-        /// A failed fetch still reaches the page, with the error.
+        /// Sends the IP and location to the page, fetched through the tunnel when connected, or the
+        /// error. One fetch at a time: a call during a fetch makes it run once more instead.
         /// </summary>
         public async Task SendConnectionInfoAsync()
         {
@@ -376,14 +302,8 @@ namespace jalvitix.Services
                     {
                         using var client = IsConnected ? CreateLocalProxyHttpClient(5) : CreateReportHttpClient();
                         (ip, country, city) = await FetchGeoIpAsync(client, _geoIpEndpoint).ConfigureAwait(false);
-                        if (!string.IsNullOrEmpty(ip))
-                        {
-                            _lastKnownUserIp = ip;
-                        }
-                        else
-                        {
-                            error = "No IP in geo IP response";
-                        }
+                        _lastKnownUserIp = ip ?? _lastKnownUserIp;
+                        error = ip == null ? "No IP in geo IP response" : null;
                     }
                     catch (Exception ex)
                     {
@@ -425,42 +345,29 @@ namespace jalvitix.Services
             if (body.StartsWith("{"))
             {
                 var json = JObject.Parse(body);
-                return (json["ip"]?.ToString(), json["country"]?.ToString(), json["city"]?.ToString());
+                return ((string?)json["ip"], (string?)json["country"], (string?)json["city"]);
             }
 
             return (IPAddress.TryParse(body, out _) ? body : null, null, null);
         }
 
-        /// <summary>
-        /// Starts the traffic timer (every second) and the ping timer. A restart for the same
-        /// server (routing rebuild) continues the session; another server starts a new one.
-        /// </summary>
+        /// <summary>Starts a new session: traffic sampled every second, a ping every 10 s.</summary>
         private void StartSessionStats()
         {
             StopSessionStats();
-            var serverId = _activeServerId ?? _currentServerId;
             lock (_statsLock)
             {
-                if (_sessionStartTime == 0 || _sessionServerId != serverId)
-                {
-                    _sessionStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                    _sessionServerId = serverId;
-                    _totalRx = _totalTx = _maxSpeedRx = _maxSpeedTx = 0;
-                    _pingSum = 0;
-                    _pingCount = 0;
-                    _maxPing = 0;
-                    _minPing = int.MaxValue;
-                    _lastPingTime = DateTime.MinValue;
-                }
-
-                // The core's counters restart with it, so the next sample sets a new baseline.
-                _lastTunRx = -1L;
-                _lastTunTx = -1L;
+                _sessionStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                _sessionServerId = _activeServerId ?? _currentServerId;
+                _totalRx = _totalTx = _maxSpeedRx = _maxSpeedTx = _pingSum = 0;
+                _pingCount = _maxPing = 0;
+                _minPing = int.MaxValue;
+                _lastPingTime = DateTime.MinValue;
+                _lastTunRx = _lastTunTx = -1L;
             }
 
             _statsTimer = new Timer(_ => UpdateSessionStats(), null, SessionStatsIntervalMs, SessionStatsIntervalMs);
-            _pingTimer = new Timer(_ => SampleSessionPing(), null, 2000, SessionPingIntervalMs);
-            Trace.WriteLine("[VpnService] Session stats started");
+            _pingTimer = new Timer(_ => SampleSessionPing(), null, 2000, 10000);
         }
 
         private void StopSessionStats()
@@ -470,9 +377,9 @@ namespace jalvitix.Services
         }
 
         /// <summary>
-        /// Adds the change of the core's cumulative counters since the last sample to the session
-        /// totals and sends the session to the page. A counter lower than the last sample means
-        /// the core restarted, so its whole value is new traffic.
+        /// Adds the growth of the core's cumulative counters since the last (1 s) sample to the
+        /// session and sends it to the page. A counter below the last sample means the core
+        /// restarted: all of it is new.
         /// </summary>
         internal void UpdateSessionStats()
         {
@@ -493,14 +400,11 @@ namespace jalvitix.Services
                 object stats;
                 lock (_statsLock)
                 {
-                    var deltaRx = _lastTunRx >= 0 && rx >= _lastTunRx ? rx - _lastTunRx : rx;
-                    var deltaTx = _lastTunTx >= 0 && tx >= _lastTunTx ? tx - _lastTunTx : tx;
-                    _lastTunRx = rx;
-                    _lastTunTx = tx;
-                    _totalRx += deltaRx;
-                    _totalTx += deltaTx;
-                    var speedRx = deltaRx * 1000 / SessionStatsIntervalMs;
-                    var speedTx = deltaTx * 1000 / SessionStatsIntervalMs;
+                    var speedRx = _lastTunRx >= 0 && rx >= _lastTunRx ? rx - _lastTunRx : rx;
+                    var speedTx = _lastTunTx >= 0 && tx >= _lastTunTx ? tx - _lastTunTx : tx;
+                    (_lastTunRx, _lastTunTx) = (rx, tx);
+                    _totalRx += speedRx;
+                    _totalTx += speedTx;
                     _maxSpeedRx = Math.Max(_maxSpeedRx, speedRx);
                     _maxSpeedTx = Math.Max(_maxSpeedTx, speedTx);
                     stats = new
@@ -535,21 +439,11 @@ namespace jalvitix.Services
 
         private void SampleSessionPing()
         {
-            try
+            var (success, latency, _) = LibXrayWrapper.PingProxy("http", 5);
+            if (success)
             {
-                var (success, latency, _) = LibXrayWrapper.PingProxy("http", 5);
-                if (success)
-                {
-                    ReportPing((int)latency);
-                    lock (_statsLock)
-                    {
-                        _lastPingTime = DateTime.UtcNow;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Trace.WriteLine("[VpnService] Session ping error: " + ex.Message);
+                ReportPing((int)latency);
+                _lastPingTime = DateTime.UtcNow;
             }
         }
 
@@ -557,22 +451,18 @@ namespace jalvitix.Services
         {
             StopBalancerRecovery();
             _balancerRecoveryTimer = new Timer(_ => _ = CheckBalancerRecoveryAsync(), null, BalancerRecoveryIntervalMs, BalancerRecoveryIntervalMs);
-            Trace.WriteLine("[VpnService] Balancer recovery started");
         }
 
-        private void StopBalancerRecovery()
-        {
-            Interlocked.Exchange(ref _balancerRecoveryTimer, null)?.Dispose();
-        }
+        private void StopBalancerRecovery() => Interlocked.Exchange(ref _balancerRecoveryTimer, null)?.Dispose();
 
         /// <summary>
-        /// Reads the balancer's observatory from the metrics endpoint; when it lists outbounds and
-        /// none is alive, rebuilds the routing. One check at a time, and at most one rebuild per
-        /// cooldown.
+        /// Rebuilds the routing when the balancer's observatory (metrics endpoint) lists outbounds
+        /// and none is alive. One check at a time, at most one rebuild per cooldown.
         /// </summary>
         internal async Task CheckBalancerRecoveryAsync()
         {
             if (!_activeBalancerMode || !_xrayRunning ||
+                DateTime.UtcNow - _lastBalancerRecoveryAt < BalancerRecoveryCooldown ||
                 Interlocked.Exchange(ref _balancerRecoveryInProgress, 1) == 1)
             {
                 return;
@@ -580,22 +470,12 @@ namespace jalvitix.Services
 
             try
             {
-                if (DateTime.UtcNow - _lastBalancerRecoveryAt < BalancerRecoveryCooldown)
-                {
-                    return;
-                }
-
-                var (ok, result, error) = await Task.Run(() => LibXrayWrapper.QueryStats(BalancerMetricsEndpoint)).ConfigureAwait(false);
-                if (!ok || string.IsNullOrWhiteSpace(result))
-                {
-                    Trace.WriteLine("[VpnService] Balancer metrics unavailable: " + error);
-                    return;
-                }
-
-                var observatory = JObject.Parse(result)["observatory"] as JObject;
+                var (ok, result, error) = await Task.Run(() => LibXrayWrapper.QueryStats("127.0.0.1:49227")).ConfigureAwait(false);
+                var observatory = ok && !string.IsNullOrWhiteSpace(result) ? JObject.Parse(result)["observatory"] as JObject : null;
                 if (observatory == null || !observatory.HasValues ||
                     observatory.Properties().Any(p => p.Value["alive"]?.Value<bool>() == true))
                 {
+                    Trace.WriteLine($"[VpnService] Balancer check: no rebuild ({error ?? "an outbound is alive or none listed"})");
                     return;
                 }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using jalvitix.Core;
 using jalvitix.Core.Models;
@@ -15,22 +14,22 @@ using Xunit;
 
 namespace jalvitix.Tests
 {
-    /// <summary>The "vpn" core instance and ports 1090/1091 are process-wide, so these run in one class.</summary>
+    /// <summary>The "vpn" core instance and ports 1090/1091 are process-wide, so these stay in one class.</summary>
     public class VpnServiceTests
     {
         private sealed class Recorder : IWebViewMessenger
         {
-            private readonly List<JObject> Messages = new();
-            public void SendToWeb(object message) { lock (Messages) Messages.Add(JObject.FromObject(message)); }
+            private readonly List<JObject> _messages = new();
+            public void SendToWeb(object message) { lock (_messages) _messages.Add(JObject.FromObject(message)); }
             public void SendToWeb(string target, object data) => SendToWeb(new { target, data });
-            public JObject[] Snapshot() { lock (Messages) return Messages.ToArray(); }
-            public void Clear() { lock (Messages) Messages.Clear(); }
+            public JObject[] All() { lock (_messages) return _messages.ToArray(); }
+            public void Clear() { lock (_messages) _messages.Clear(); }
 
             public async Task<JObject> WaitFor(Func<JObject, bool> match, int seconds = 40)
             {
                 for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(100))
-                    if (Snapshot().FirstOrDefault(match) is { } m) return m;
-                throw new TimeoutException("No matching message; got: " + string.Join("\n", Snapshot().Select(m => m.ToString(Newtonsoft.Json.Formatting.None))));
+                    if (All().FirstOrDefault(match) is { } m) return m;
+                throw new TimeoutException(string.Join("\n", All().Select(m => m.ToString())));
             }
         }
 
@@ -49,47 +48,41 @@ namespace jalvitix.Tests
         private static int PortOf(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
         private static string Link(int port) => $"vless://11111111-2222-3333-4444-555555555555@127.0.0.1:{port}?encryption=none&type=tcp#t";
         private static string Data(JObject m, string key = "data") => (m["data"] as JObject)?[key]?.ToString() ?? "";
-        private void Set(string field, object value) => typeof(VpnService).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_vpn, value);
-
+        private static bool Is(JObject m, string type) => (string?)m["type"] == type;
         private void Send(object message) => _bridge.HandleMessage(JObject.FromObject(message).ToString());
-
-        private async Task<bool> PortsFree() =>
-            !await _vpn.IsLocalTcpPortAcceptingAsync(1090, 500) && !await _vpn.IsLocalTcpPortAcceptingAsync(1091, 500);
+        private async Task<bool> Connect(int port) { Send(new { action = "vpn-connect", rawLink = Link(port) }); return (bool)(await _page.WaitFor(m => Is(m, "vpn-status-change")))["connected"]!; }
+        private async Task<bool> PortsFree() => !await _vpn.IsLocalTcpPortAcceptingAsync(1090, 500) && !await _vpn.IsLocalTcpPortAcceptingAsync(1091, 500);
 
         [Fact]
         public async Task VpnConnect_SoftPassConnects_ThenDisconnectFreesPorts()
         {
-            using var server = new DisposableListener();
+            var server = Listen();
             try
             {
-                Send(new { action = "vpn-connect", rawLink = Link(server.Port) });
-                var status = await _page.WaitFor(m => (string?)m["type"] == "vpn-status-change");
-                Assert.True((bool)status["connected"]!);
-                var statuses = _page.Snapshot().Where(m => Data(m, "type") == "getStatus").Select(m => Data(m)).ToArray();
-                Assert.Equal(new[] { "connecting", "connected" }, statuses);
+                Assert.True(await Connect(PortOf(server)));
+                Assert.Equal(new[] { "connecting", "connected" }, _page.All().Where(m => Data(m, "type") == "getStatus").Select(m => Data(m)));
                 Assert.True(LibXrayWrapper.GetXrayState("vpn"));
                 await _page.WaitFor(m => Data(m, "type") == "connection-info");
 
                 Send(new { action = "vpn-disconnect" });
-                var stopped = await _page.WaitFor(m => (string?)m["status"] == "Desconectado");
-                Assert.False((bool)stopped["connected"]!);
+                Assert.False((bool)(await _page.WaitFor(m => (string?)m["status"] == "Desconectado"))["connected"]!);
                 Assert.False(_vpn.IsConnected);
                 Assert.True(await PortsFree());
             }
-            finally { await _vpn.StopAsync(); }
+            finally { server.Stop(); await _vpn.StopAsync(); }
         }
 
         [Fact]
         public async Task VpnConnect_ServerNotAnswering_ReportsErrorAndStopsInstance()
         {
-            int deadPort;
-            using (var l = new DisposableListener()) deadPort = l.Port;
+            var dead = Listen();
+            var port = PortOf(dead);
+            dead.Stop();
             try
             {
-                Send(new { action = "vpn-connect", rawLink = Link(deadPort) });
-                var error = await _page.WaitFor(m => (string?)m["type"] == "system-error");
-                Assert.Contains("Proxy upstream probe failed", (string)error["error"]!);
-                Assert.Contains(_page.Snapshot(), m => Data(m) == "error");
+                Send(new { action = "vpn-connect", rawLink = Link(port) });
+                Assert.Contains("Proxy upstream probe failed", (string)(await _page.WaitFor(m => Is(m, "system-error")))["error"]!);
+                Assert.Contains(_page.All(), m => Data(m) == "error");
                 Assert.False(LibXrayWrapper.GetXrayState("vpn"));
                 Assert.True(await PortsFree());
             }
@@ -99,21 +92,18 @@ namespace jalvitix.Tests
         [Fact]
         public async Task TestVpnConfig_RunsJsonConfig_AndRejectsEmpty()
         {
-            using var server = new DisposableListener();
+            var server = Listen();
             try
             {
-                var config = JObject.Parse(VpnConfigParser.Parse(Link(server.Port))).ToString();
-                Send(new { action = "test-vpn-config", configJson = config });
-                var started = await _page.WaitFor(m => (string?)m["type"] == "vpn-cold-start");
-                Assert.True((bool)started["isRunning"]!);
-
+                Send(new { action = "test-vpn-config", configJson = VpnConfigParser.Parse(Link(PortOf(server))) });
+                Assert.True((bool)(await _page.WaitFor(m => Is(m, "vpn-cold-start")))["isRunning"]!);
                 _page.Clear();
                 Send(new { action = "test-vpn-config", configJson = "" });
-                var rejected = await _page.WaitFor(m => (string?)m["type"] == "vpn-cold-start");
+                var rejected = await _page.WaitFor(m => Is(m, "vpn-cold-start"));
                 Assert.False((bool)rejected["isRunning"]!);
                 Assert.Equal("error", (string)rejected["detail"]!["state"]!);
             }
-            finally { await _vpn.StopAsync(); }
+            finally { server.Stop(); await _vpn.StopAsync(); }
         }
 
         [Fact]
@@ -123,28 +113,27 @@ namespace jalvitix.Tests
             Directory.CreateDirectory(res);
             var files = new[] { Path.Combine(res, "smart_connection_enabled.json"), Path.Combine(res, "smart_connection_config.json"),
                 Path.Combine(_vpn.DatDir!, "geoip.dat"), Path.Combine(_vpn.DatDir!, "geosite.dat") };
-            File.WriteAllText(files[0], "{\"enabled\":true}");
-            File.WriteAllText(files[1], "{'outbounds':[{'tag':'proxy'},{'tag':'direct','protocol':'freedom'}],'routing':{'rules':[" +
-                "{'type':'field','ip':['geoip:private'],'outboundTag':'direct'},{'type':'field','inboundTag':['http','socks'],'outboundTag':'proxy'}]}}");
+            File.WriteAllText(files[0], "{'enabled':true}");
+            File.WriteAllText(files[1], "{'outbounds':[{'tag':'proxy'}],'routing':{'rules':[{'ip':['geoip:private'],'outboundTag':'direct'}," +
+                "{'inboundTag':['http','socks'],'outboundTag':'proxy'}]}}");
             File.WriteAllBytes(files[2], new byte[10240]);
             File.WriteAllBytes(files[3], new byte[10240]);
-            using var server = new DisposableListener();
+            var server = Listen();
             try
             {
-                Send(new { action = "vpn-connect", rawLink = Link(server.Port) });
-                Assert.True((bool)(await _page.WaitFor(m => (string?)m["type"] == "vpn-status-change"))["connected"]!);
-                Assert.Contains(_page.Snapshot(), m => Data(m, "msg") == "Xray: smart config built");
+                Assert.True(await Connect(PortOf(server)));
+                Assert.Contains(_page.All(), m => Data(m, "msg") == "Xray: smart config built");
                 var stats = await _page.WaitFor(m => Data(m, "type") == "session-stats", 10);
                 Assert.True((long)stats["data"]!["totalRx"]! > 0); // the geo-IP probes' bytes
 
                 File.Delete(files[2]);
                 _page.Clear();
-                Send(new { action = "vpn-connect", rawLink = Link(server.Port) });
-                Assert.True((bool)(await _page.WaitFor(m => (string?)m["type"] == "vpn-status-change"))["connected"]!);
-                Assert.Contains(_page.Snapshot(), m => Data(m, "msg").Contains("Starting in global mode"));
+                Assert.True(await Connect(PortOf(server)));
+                Assert.Contains(_page.All(), m => Data(m, "msg").Contains("Starting in global mode"));
             }
             finally
             {
+                server.Stop();
                 await _vpn.StopAsync();
                 foreach (var f in files) File.Delete(f);
             }
@@ -154,12 +143,11 @@ namespace jalvitix.Tests
         public async Task PortWaits_FollowListenerState()
         {
             var l = Listen();
-            var port = PortOf(l);
-            Assert.True(await _vpn.IsLocalTcpPortAcceptingAsync(port, 500));
-            Assert.False(await _vpn.WaitForLocalTcpPortClosedAsync(port, 300));
+            Assert.True(await _vpn.IsLocalTcpPortAcceptingAsync(PortOf(l), 500));
+            Assert.False(await _vpn.WaitForLocalTcpPortClosedAsync(PortOf(l), 300));
             _ = Task.Delay(300).ContinueWith(_ => l.Stop());
-            Assert.True(await _vpn.WaitForLocalTcpPortClosedAsync(port, 3000));
-            Assert.False(await _vpn.IsLocalTcpPortAcceptingAsync(port, 500));
+            Assert.True(await _vpn.WaitForLocalTcpPortClosedAsync(PortOf(l), 3000));
+            Assert.False(await _vpn.IsLocalTcpPortAcceptingAsync(PortOf(l), 500));
         }
 
         [Fact]
@@ -196,39 +184,38 @@ namespace jalvitix.Tests
                 _vpn.SetGeoIpEndpoint($"https://127.0.0.1:{PortOf(l)}/ip"); // starts the first fetch
                 await Task.WhenAll(_vpn.SendConnectionInfoAsync(), _vpn.SendConnectionInfoAsync());
                 await Task.Delay(2500);
-                var infos = _page.Snapshot().Where(m => Data(m, "type") == "connection-info").ToArray();
+                var infos = _page.All().Where(m => Data(m, "type") == "connection-info").ToArray();
                 Assert.Equal(2, infos.Length);
-                Assert.All(infos, m => Assert.False(string.IsNullOrEmpty(Data(m, "error"))));
+                Assert.All(infos, m => Assert.NotEqual("", Data(m, "error")));
                 await _vpn.SendConnectionInfoAsync();
-                Assert.Equal(3, _page.Snapshot().Count(m => Data(m, "type") == "connection-info"));
+                Assert.Equal(3, _page.All().Count(m => Data(m, "type") == "connection-info"));
             }
             finally { l.Stop(); }
         }
 
         [Fact]
-        public async Task SessionStats_AddGetXrayStatsDeltas_AndCountPingsInBounds()
+        public async Task SessionStats_AddGetXrayStatsGrowth_AndCountPingsInBounds()
         {
             var config = VpnConfigParser.Parse(Link(1));
-            async Task Push(int bytes, long expectRx)
+            async Task Push(int bytes, long rx)
             {
                 using (var c = new TcpClient("127.0.0.1", 1090)) c.GetStream().Write(new byte[bytes]);
-                for (var i = 0; i < 100 && LibXrayWrapper.GetXrayStats("vpn").rx != expectRx; i++) await Task.Delay(20);
+                for (var i = 0; i < 100 && LibXrayWrapper.GetXrayStats("vpn").rx != rx; i++) await Task.Delay(20);
                 _vpn.UpdateSessionStats();
             }
-            JToken Last() => _page.Snapshot().Last(m => Data(m, "type") == "session-stats")["data"]!;
+            long Last(string key) => (long)_page.All().Last(m => Data(m, "type") == "session-stats")["data"]![key]!;
             try
             {
                 Assert.True(LibXrayWrapper.RunXrayFromJSON(_vpn.DatDir!, config, "vpn").success);
                 await Push(100, 100);
                 await Push(50, 150);
-                Assert.Equal((150L, 50L, 100L), ((long)Last()["totalRx"]!, (long)Last()["speedRx"]!, (long)Last()["maxSpeedRx"]!));
-                // A restarted core counts from zero again: its whole counter is new traffic.
+                Assert.Equal((150L, 50L, 100L), (Last("totalRx"), Last("speedRx"), Last("maxSpeedRx")));
+                // A restarted core counts from zero again: all of its counter is new traffic.
                 LibXrayWrapper.StopXray("vpn");
                 Assert.True(LibXrayWrapper.RunXrayFromJSON(_vpn.DatDir!, config, "vpn").success);
                 foreach (var ping in new[] { 0, -5, 10000, 1, 9999 }) _vpn.ReportPing(ping);
                 await Push(30, 30);
-                Assert.Equal(180L, (long)Last()["totalRx"]!);
-                Assert.Equal((2, 1, 9999, 5000L), ((int)Last()["pingCount"]!, (int)Last()["minPing"]!, (int)Last()["maxPing"]!, (long)Last()["avgPing"]!));
+                Assert.Equal((180L, 2L, 1L, 9999L, 5000L), (Last("totalRx"), Last("pingCount"), Last("minPing"), Last("maxPing"), Last("avgPing")));
             }
             finally { await _vpn.StopAsync(); }
         }
@@ -237,40 +224,30 @@ namespace jalvitix.Tests
         public async Task BalancerRecovery_RebuildsOnlyWhenNoOutboundIsAlive_OncePerCooldown()
         {
             var server = Listen();
-            var descriptors = new[]
+            _vpn.SetServerDescriptors(new[]
             {
                 new ServerDescriptor { Id = "auto", Link = "balancer", IsBalancer = true },
                 new ServerDescriptor { Id = "a", Link = Link(PortOf(server)) }
-            };
-            _vpn.SetServerDescriptors(descriptors);
+            });
             _vpn.SetActiveServerId("auto");
             var built = UnifiedXrayManager.Instance.BuildActiveProxyConfiguration(_vpn.GetServerDescriptorsSnapshot(), "auto", _vpn.DatDir!);
             Func<JObject, bool> rebuilt = m => Data(m, "action") == "getStatus" && Data(m, "status") == "connected";
             try
             {
-                Assert.True(built.UseBalancer, built.Config);
-                var run = LibXrayWrapper.RunXrayFromJSON(_vpn.DatDir!, built.Config!, "vpn");
-                Assert.True(run.success, run.error);
-                Set("_xrayRunning", true);
-                Set("_activeBalancerMode", true);
+                Assert.True(built.UseBalancer && LibXrayWrapper.RunXrayFromJSON(_vpn.DatDir!, built.Config!, "vpn").success);
+                foreach (var field in new[] { "_xrayRunning", "_activeBalancerMode" })
+                    typeof(VpnService).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_vpn, true);
                 await _vpn.CheckBalancerRecoveryAsync();
-                Assert.DoesNotContain(_page.Snapshot(), m => rebuilt(m));
+                Assert.DoesNotContain(_page.All(), m => rebuilt(m));
 
                 server.Stop();
                 await _vpn.CheckBalancerRecoveryAsync();
                 Assert.True((bool)(await _page.WaitFor(rebuilt, 5))["data"]!["balancer"]!);
                 Assert.True(_vpn.IsConnected);
                 await _vpn.CheckBalancerRecoveryAsync();
-                Assert.Single(_page.Snapshot(), m => rebuilt(m));
+                Assert.Single(_page.All(), m => rebuilt(m));
             }
             finally { server.Stop(); await _vpn.StopAsync(); }
-        }
-
-        private sealed class DisposableListener : IDisposable
-        {
-            private readonly TcpListener _l = Listen();
-            public int Port => PortOf(_l);
-            public void Dispose() => _l.Stop();
         }
     }
 }
