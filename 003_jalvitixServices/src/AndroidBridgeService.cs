@@ -79,6 +79,12 @@ namespace jalvitix.Services
                 // ----------------------------------------------------------
                 // VPN Connect / Disconnect
                 // ----------------------------------------------------------
+                case "VPN":
+                {
+                    await HandleVpnAction(payload.Type, payload.Data);
+                    break;
+                }
+
                 case "test-vpn-config":
                 {
                     // Each case that uses _messenger directly returns early when no messenger is
