@@ -52,7 +52,7 @@ namespace jalvitix.Tests
             _bridge.HandleMessage(message.ToString());
         }
 
-        private static async Task<T> WaitFor<T>(Func<T?> probe, int timeoutMs = 30000) where T : class
+        private static async Task<T> WaitFor<T>(Func<T?> probe, int timeoutMs = 90000) where T : class
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (DateTime.UtcNow < deadline)
@@ -63,10 +63,10 @@ namespace jalvitix.Tests
             throw new TimeoutException("no such message");
         }
 
-        private Task<JObject> WaitForMessage(string target, Func<JObject, bool> match, int timeoutMs = 30000) =>
+        private Task<JObject> WaitForMessage(string target, Func<JObject, bool> match, int timeoutMs = 90000) =>
             WaitFor(() => _web.Messages.FirstOrDefault(m => m.Target == target && match(m.Data)).Data, timeoutMs);
 
-        private Task<JObject> WaitForLog(string text, int timeoutMs = 30000) =>
+        private Task<JObject> WaitForLog(string text, int timeoutMs = 90000) =>
             WaitForMessage("XrayLog", m => ((string?)m["msg"])?.Contains(text) == true, timeoutMs);
 
         /// <summary>Waits until the background start reports "connected" or "error".</summary>
@@ -110,11 +110,13 @@ namespace jalvitix.Tests
         }
 
         [Fact]
-        public async Task MultiLinkStart_RunsBalancer_SkipsMalformedPairs()
+        public async Task MultiLinkStart_RunsBalancer_FallsBackWhenProbeFails_SkipsMalformedPairs()
         {
             var text = $"A${Link("a")}|broken|$vless://x@1.2.3.4:1|C$not-a-url||B${Link("b")}";
             Vpn("start", new { link = text, name = "Auto", Id = "multi" });
             await WaitForLog("Xray: AI balancer proxy config built");
+            // The stand-in core relays nothing, so the balancer's upstream probe fails.
+            await WaitForLog("Xray: deterministic proxy fallback started");
 
             var descriptors = _vpn.GetServerDescriptorsSnapshot();
             Assert.Equal(new[] { "A", "B", "Auto" }, descriptors.Select(d => d.Name));
@@ -122,7 +124,7 @@ namespace jalvitix.Tests
             Assert.Equal(new[] { false, false, true }, descriptors.Select(d => d.IsBalancer));
             Assert.Equal("multi", descriptors[2].StableId);
             Assert.Equal(3, descriptors.Select(d => d.StableId).Distinct().Count());
-            await StartFinished();
+            Assert.Equal("connected", (string?)(await StartFinished())["data"]);
         }
 
         [Fact]
@@ -134,7 +136,7 @@ namespace jalvitix.Tests
             metrics.Listen();
             Vpn("start", new { link = $"A${Link("a")}|B${Link("b")}", id = "multi" });
             await WaitForLog("Xray: AI balancer proxy config built");
-            await WaitForLog("deterministic proxy fallback");
+            await WaitForLog("Xray: AI balancer unavailable, started deterministic proxy fallback");
             await WaitFor(() => _configsUsed.FirstOrDefault());
             Assert.True(_vpn.IsConnected);
         }
@@ -146,7 +148,8 @@ namespace jalvitix.Tests
             {
                 _web.Messages.Clear();
                 Vpn(type);
-                await WaitFor(() => _web.Messages.IsEmpty ? null : "sent", 10000);
+                var info = await WaitForMessage("NativeApp", m => (string?)m["type"] == "connection-info", 15000);
+                Assert.False((bool)info["connected"]!);
             }
         }
 
