@@ -524,6 +524,13 @@ namespace jalvitix.Services
                     break;
                 }
 
+                // Geo files from the URLs the page sends: {"geoip": url, "geosite": url}
+                case "download-assets":
+                {
+                    await DownloadAssetsAndNotifyAsync(payload.Data);
+                    break;
+                }
+
                 default:
                 {
                     // Unknown actions get an informational reply instead of an error, so new page

@@ -12,10 +12,10 @@ namespace jalvitix.Services
     public class XrayCoreService
     {
         private const string XRAY_VERSION = "v26.1.18";
-        private static readonly string[] XrayFileNames = ["xray.exe", "xray.bin"];
+        private static readonly string[] XrayFileNames = ["xray.exe", "xray.bin", "xray"];
 
         /// <summary>
-        /// Gets the full path to xray.exe or xray.bin
+        /// Gets the full path to xray.exe, xray.bin or xray
         /// Search order:
         ///   1. %LocalAppData%\skynes\jalvitix\res\vCore\   ← installed location (primary)
         ///   2. vCore\{arch}\ next to running exe         ← portable/single-folder

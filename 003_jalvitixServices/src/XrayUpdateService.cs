@@ -162,7 +162,7 @@ namespace jalvitix.Services
             {
                 // Any failure, including HTTP errors, timeouts and JSON errors, yields null
                 // instead of an exception.
-                var json = await _httpClient.GetStringAsync("https://api.github.com/repos/XTLS/Xray-core/releases/latest");
+                var json = await _httpClient.GetStringAsync(ReleaseUrl);
                 var result = JsonConvert.DeserializeObject<GitHubRelease>(json);
                 return result?.TagName;
             }

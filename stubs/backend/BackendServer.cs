@@ -29,6 +29,7 @@ namespace jalvitix.Backend
             _routes["GET /mirrors"] = _ => Json(new[] { Url });
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
+            RegisterReleaseRoutes();
             _ = Task.Run(ServeAsync);
         }
 
