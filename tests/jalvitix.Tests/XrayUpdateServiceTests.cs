@@ -111,15 +111,26 @@ namespace jalvitix.Tests
         }
 
         [Fact]
-        public async Task BackgroundGeoDownloadFillsDataFolder()
+        public async Task SmartStartInGlobalModeDownloadsGeoFilesInBackground()
         {
-            // Issue 5's StartAsync calls this after a smart-connection start in global mode.
-            var download = typeof(VpnService).GetMethod("DownloadGeoFilesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            await (Task)download.Invoke(_vpn, null)!;
-
-            Assert.Equal(_backend.GeoIp, File.ReadAllBytes(DatFile("geoip.dat")));
-            Assert.Equal(_backend.GeoSite, File.ReadAllBytes(DatFile("geosite.dat")));
-            Assert.False(Directory.Exists(_updater.ActiveDirectory));
+            var res = Path.Combine(TestEnvironment.LocalAppData, "landedex", "jalvitix", "res");
+            Directory.CreateDirectory(res);
+            File.WriteAllText(Path.Combine(res, "smart_connection_enabled.json"), "{\"enabled\":true}");
+            File.WriteAllText(Path.Combine(res, "smart_connection_config.json"), "{\"outbounds\":[],\"routing\":{\"rules\":[]}}");
+            try
+            {
+                var port = new Uri(_backend.Url).Port;
+                await _vpn.StartAsync($"vless://11111111-2222-3333-4444-555555555555@127.0.0.1:{port}?security=none&type=tcp#t");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(DatFile("geosite.dat")), 20000));
+                Assert.Equal(_backend.GeoIp, File.ReadAllBytes(DatFile("geoip.dat")));
+                Assert.Equal(_backend.GeoSite, File.ReadAllBytes(DatFile("geosite.dat")));
+            }
+            finally
+            {
+                await _vpn.StopAsync();
+                File.Delete(Path.Combine(res, "smart_connection_enabled.json"));
+                File.Delete(Path.Combine(res, "smart_connection_config.json"));
+            }
         }
 
         [Fact]
