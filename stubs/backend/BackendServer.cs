@@ -30,6 +30,7 @@ namespace jalvitix.Backend
             _routes["GET /mirrors"] = _ => Json(Mirrors);
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
+            RegisterReleaseRoutes();
             _ = Task.Run(ServeAsync);
         }
 
