@@ -26,6 +26,7 @@ namespace jalvitix.AndroidHost
             var bridge = new AndroidBridgeService(vpnService, xrayUpdateService);
             vpnService.SetMessenger(messenger);
             vpnService.SetNodeManager(nodeManager);
+            vpnService.SetJalvitixKey(Environment.GetEnvironmentVariable("JALVITIX_KEY"));
             xrayUpdateService.SetMessenger(messenger);
             bridge.SetMessenger(messenger);
             bridge.WindowCommand += command => Print(new { @event = "WindowCommand", command });

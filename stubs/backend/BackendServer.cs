@@ -27,6 +27,7 @@ namespace jalvitix.Backend
             }
             Url = $"http://127.0.0.1:{port}";
             _routes["GET /mirrors"] = _ => Json(new[] { Url });
+            AddReportRoutes();
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = Task.Run(ServeAsync);

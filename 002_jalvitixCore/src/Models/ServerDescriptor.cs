@@ -11,6 +11,9 @@ namespace jalvitix.Core.Models
         public string? Link { get; set; }
         public bool IsBalancer { get; set; }
 
+        /// <summary>Latency in ms of the last successful server test, if any.</summary>
+        public long? Ping { get; set; }
+
         /// <summary>Id, else ServerId, else the link.</summary>
         public string? StableId => !string.IsNullOrWhiteSpace(Id) ? Id : !string.IsNullOrWhiteSpace(ServerId) ? ServerId : Link;
 
