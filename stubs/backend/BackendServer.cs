@@ -28,9 +28,10 @@ namespace jalvitix.Backend
             Url = $"http://127.0.0.1:{port}";
             Mirrors = new List<string> { Url };
             _routes["GET /mirrors"] = _ => Json(Mirrors);
+            AddReportRoutes();
+            RegisterReleaseRoutes();
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
-            RegisterReleaseRoutes();
             _ = Task.Run(ServeAsync);
         }
 
