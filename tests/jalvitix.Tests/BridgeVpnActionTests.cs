@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using jalvitix.Core;
 using jalvitix.Services;
 using Xunit;
 
@@ -14,14 +12,7 @@ namespace jalvitix.Tests
 {
     public sealed class BridgeVpnActionTests : IDisposable
     {
-        private sealed class Recorder : IWebViewMessenger
-        {
-            public readonly ConcurrentQueue<(string Target, JObject Data)> Messages = new();
-            public void SendToWeb(object message) => Messages.Enqueue(("", JObject.FromObject(message)));
-            public void SendToWeb(string target, object data) => Messages.Enqueue((target, JObject.FromObject(data)));
-        }
-
-        private readonly Recorder _web = new();
+        private readonly RecordingMessenger _web = new();
         private readonly ConcurrentQueue<JObject> _configsUsed = new();
         private readonly VpnService _vpn = new();
         private readonly AndroidBridgeService _bridge;
@@ -63,8 +54,8 @@ namespace jalvitix.Tests
             throw new TimeoutException("no such message");
         }
 
-        private Task<JObject> WaitForMessage(string target, Func<JObject, bool> match, int timeoutMs = 90000) =>
-            WaitFor(() => _web.Messages.FirstOrDefault(m => m.Target == target && match(m.Data)).Data, timeoutMs);
+        private async Task<JObject> WaitForMessage(string target, Func<JObject, bool> match, int timeoutMs = 90000) =>
+            (JObject)(await _web.WaitForAsync(m => (string?)m["target"] == target && m["data"] is JObject d && match(d), timeoutMs))["data"]!;
 
         private Task<JObject> WaitForLog(string text, int timeoutMs = 90000) =>
             WaitForMessage("XrayLog", m => ((string?)m["msg"])?.Contains(text) == true, timeoutMs);
@@ -146,7 +137,7 @@ namespace jalvitix.Tests
         {
             foreach (var type in new[] { "get_connection", "get_ip" })
             {
-                _web.Messages.Clear();
+                _web.Clear();
                 Vpn(type);
                 var info = await WaitForMessage("NativeApp", m => (string?)m["type"] == "connection-info", 15000);
                 Assert.False((bool)info["connected"]!);
@@ -168,7 +159,7 @@ namespace jalvitix.Tests
         {
             async Task<int> Limit(AndroidBridgeService bridge)
             {
-                _web.Messages.Clear();
+                _web.Clear();
                 bridge.HandleMessage("{\"action\":\"VPN\",\"type\":\"get_unified_server_limit\"}");
                 return (int)(await WaitForMessage("NativeApp", m => (string?)m["cmd"] == "get_unified_server_limit", 2000))["limit"]!;
             }

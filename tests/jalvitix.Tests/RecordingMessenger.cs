@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using jalvitix.Core;
 using Newtonsoft.Json.Linq;
 
@@ -26,16 +26,18 @@ namespace jalvitix.Tests
             get { lock (_messages) return _messages.ToList(); }
         }
 
-        /// <summary>Waits for the first message that matches, or fails after the timeout.</summary>
-        public JObject WaitFor(Func<JObject, bool> match, int timeoutMs = 15000)
+        public void Clear()
         {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (DateTime.UtcNow < until)
-            {
-                var found = Messages.FirstOrDefault(match);
-                if (found != null) return found;
-                Thread.Sleep(50);
-            }
+            lock (_messages) _messages.Clear();
+        }
+
+        /// <summary>Waits for the first message that matches, or fails after the timeout.</summary>
+        public JObject WaitFor(Func<JObject, bool> match, int timeoutMs = 15000) => WaitForAsync(match, timeoutMs).GetAwaiter().GetResult();
+
+        public async Task<JObject> WaitForAsync(Func<JObject, bool> match, int timeoutMs = 15000)
+        {
+            for (var until = DateTime.UtcNow.AddMilliseconds(timeoutMs); DateTime.UtcNow < until; await Task.Delay(50).ConfigureAwait(false))
+                if (Messages.FirstOrDefault(match) is { } found) return found;
             throw new TimeoutException("No matching message; got: " + string.Join("\n", Messages));
         }
     }

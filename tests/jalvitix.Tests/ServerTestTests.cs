@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using jalvitix.Backend;
-using jalvitix.Core;
 using jalvitix.Core.Models;
 using jalvitix.Services;
 using Newtonsoft.Json;
@@ -18,21 +17,8 @@ namespace jalvitix.Tests
 {
     public sealed class ServerTestTests : IDisposable
     {
-        private sealed class Recorder : IWebViewMessenger
-        {
-            public readonly List<JObject> Frames = new();
-            public void SendToWeb(object message) { }
-            public void SendToWeb(string target, object data)
-            {
-                var d = JObject.FromObject(data);
-                if ((string?)d["type"] == "server_test_results")
-                    lock (Frames) Frames.Add((JObject)d["payload"]!);
-            }
-            public List<JObject> Snapshot() { lock (Frames) return Frames.ToList(); }
-        }
-
         private readonly BackendServer _backend = new();
-        private readonly Recorder _page = new();
+        private readonly RecordingMessenger _page = new();
         private readonly VpnService _vpn = new();
         private readonly AndroidBridgeService _bridge;
         private readonly List<TcpListener> _listeners = new();
@@ -89,9 +75,12 @@ namespace jalvitix.Tests
         private List<JObject> RunToEnd(params object[] servers)
         {
             StartTest(servers);
-            WaitFor(() => _page.Snapshot().Any(f => (bool?)f["finished"] == true) && !_vpn.IsServerTestRunning);
-            return _page.Snapshot();
+            WaitFor(() => Frames().Any(f => (bool?)f["finished"] == true) && !_vpn.IsServerTestRunning);
+            return Frames();
         }
+
+        private List<JObject> Frames() => _page.Messages.Select(m => m["data"] as JObject)
+            .Where(d => (string?)d?["type"] == "server_test_results").Select(d => (JObject)d!["payload"]!).ToList();
 
         private static Dictionary<string, JObject> Results(IEnumerable<JObject> frames) =>
             frames.SelectMany(f => f.Properties()).Where(p => p.Value is JObject)
@@ -153,13 +142,13 @@ namespace jalvitix.Tests
         public void Abort_SendsCancelledOnce_AndNoLaterFrames()
         {
             StartTest(Server("a", Listen()), Server("b", Listen()));
-            WaitFor(() => _page.Snapshot().Count > 0);
+            WaitFor(() => Frames().Count > 0);
             _bridge.HandleMessage("{\"action\":\"VPN\",\"type\":\"server_test_abort\"}");
             _bridge.HandleMessage("{\"action\":\"VPN\",\"type\":\"server_test_abort\"}");
             WaitFor(() => !_vpn.IsServerTestRunning, 5000);
             Thread.Sleep(1500);
 
-            var frames = _page.Snapshot();
+            var frames = Frames();
             Assert.Single(frames, f => (bool?)f["cancelled"] == true);
             Assert.True((bool?)frames.Last()["cancelled"]);
             Assert.Equal((long)frames[0]["test_run_id"]!, (long)frames.Last()["test_run_id"]!);
@@ -172,16 +161,16 @@ namespace jalvitix.Tests
         {
             var port = Listen();
             StartTest(Server("a", port));
-            WaitFor(() => _page.Snapshot().Count > 0);
+            WaitFor(() => Frames().Count > 0);
             StartTest(Server("other", port));
             WaitFor(() => !_vpn.IsServerTestRunning);
-            var first = _page.Snapshot();
+            var first = Frames();
             Assert.Equal(new[] { "a" }, Results(first).Keys);
             Assert.Single(first, f => (bool?)f["finished"] == true);
             var runId = (long)first[0]["test_run_id"]!;
             Assert.All(first, f => Assert.Equal(runId, (long)f["test_run_id"]!));
 
-            lock (_page.Frames) _page.Frames.Clear();
+            _page.Clear();
             var second = RunToEnd(Server("other", port));
             Assert.All(second, f => Assert.Equal(runId + 1, (long)f["test_run_id"]!));
             Assert.Equal(new[] { "other" }, Results(second).Keys);

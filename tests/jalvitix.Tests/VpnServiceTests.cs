@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
-using jalvitix.Core;
 using jalvitix.Core.Models;
 using jalvitix.Services;
 using Newtonsoft.Json.Linq;
@@ -17,24 +15,8 @@ namespace jalvitix.Tests
     /// <summary>The "vpn" core instance and ports 1090/1091 are process-wide, so these stay in one class.</summary>
     public class VpnServiceTests
     {
-        private sealed class Recorder : IWebViewMessenger
-        {
-            private readonly List<JObject> _messages = new();
-            public void SendToWeb(object message) { lock (_messages) _messages.Add(JObject.FromObject(message)); }
-            public void SendToWeb(string target, object data) => SendToWeb(new { target, data });
-            public JObject[] All() { lock (_messages) return _messages.ToArray(); }
-            public void Clear() { lock (_messages) _messages.Clear(); }
-
-            public async Task<JObject> WaitFor(Func<JObject, bool> match, int seconds = 40)
-            {
-                for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(100))
-                    if (All().FirstOrDefault(match) is { } m) return m;
-                throw new TimeoutException(string.Join("\n", All().Select(m => m.ToString())));
-            }
-        }
-
         private readonly VpnService _vpn = new();
-        private readonly Recorder _page = new();
+        private readonly RecordingMessenger _page = new();
         private readonly AndroidBridgeService _bridge;
 
         public VpnServiceTests()
@@ -50,7 +32,7 @@ namespace jalvitix.Tests
         private static string Data(JObject m, string key = "data") => (m["data"] as JObject)?[key]?.ToString() ?? "";
         private static bool Is(JObject m, string type) => (string?)m["type"] == type;
         private void Send(object message) => _bridge.HandleMessage(JObject.FromObject(message).ToString());
-        private async Task<bool> Connect(int port) { Send(new { action = "vpn-connect", rawLink = Link(port) }); return (bool)(await _page.WaitFor(m => Is(m, "vpn-status-change")))["connected"]!; }
+        private async Task<bool> Connect(int port) { Send(new { action = "vpn-connect", rawLink = Link(port) }); return (bool)(await _page.WaitForAsync(m => Is(m, "vpn-status-change"), 40000))["connected"]!; }
         private async Task<bool> PortsFree() => !await _vpn.IsLocalTcpPortAcceptingAsync(1090, 500) && !await _vpn.IsLocalTcpPortAcceptingAsync(1091, 500);
 
         [Fact]
@@ -60,12 +42,12 @@ namespace jalvitix.Tests
             try
             {
                 Assert.True(await Connect(PortOf(server)));
-                Assert.Equal(new[] { "connecting", "connected" }, _page.All().Where(m => Data(m, "type") == "getStatus").Select(m => Data(m)));
+                Assert.Equal(new[] { "connecting", "connected" }, _page.Messages.Where(m => Data(m, "type") == "getStatus").Select(m => Data(m)));
                 Assert.True(LibXrayWrapper.GetXrayState("vpn"));
-                await _page.WaitFor(m => Data(m, "type") == "connection-info");
+                await _page.WaitForAsync(m => Data(m, "type") == "connection-info", 40000);
 
                 Send(new { action = "vpn-disconnect" });
-                Assert.False((bool)(await _page.WaitFor(m => (string?)m["status"] == "Desconectado"))["connected"]!);
+                Assert.False((bool)(await _page.WaitForAsync(m => (string?)m["status"] == "Desconectado", 40000))["connected"]!);
                 Assert.False(_vpn.IsConnected);
                 Assert.True(await PortsFree());
             }
@@ -81,8 +63,8 @@ namespace jalvitix.Tests
             try
             {
                 Send(new { action = "vpn-connect", rawLink = Link(port) });
-                Assert.Contains("Proxy upstream probe failed", (string)(await _page.WaitFor(m => Is(m, "system-error")))["error"]!);
-                Assert.Contains(_page.All(), m => Data(m) == "error");
+                Assert.Contains("Proxy upstream probe failed", (string)(await _page.WaitForAsync(m => Is(m, "system-error"), 40000))["error"]!);
+                Assert.Contains(_page.Messages, m => Data(m) == "error");
                 Assert.False(LibXrayWrapper.GetXrayState("vpn"));
                 Assert.True(await PortsFree());
             }
@@ -96,10 +78,10 @@ namespace jalvitix.Tests
             try
             {
                 Send(new { action = "test-vpn-config", configJson = VpnConfigParser.Parse(Link(PortOf(server))) });
-                Assert.True((bool)(await _page.WaitFor(m => Is(m, "vpn-cold-start")))["isRunning"]!);
+                Assert.True((bool)(await _page.WaitForAsync(m => Is(m, "vpn-cold-start"), 40000))["isRunning"]!);
                 _page.Clear();
                 Send(new { action = "test-vpn-config", configJson = "" });
-                var rejected = await _page.WaitFor(m => Is(m, "vpn-cold-start"));
+                var rejected = await _page.WaitForAsync(m => Is(m, "vpn-cold-start"), 40000);
                 Assert.False((bool)rejected["isRunning"]!);
                 Assert.Equal("error", (string)rejected["detail"]!["state"]!);
             }
@@ -122,14 +104,14 @@ namespace jalvitix.Tests
             try
             {
                 Assert.True(await Connect(PortOf(server)));
-                Assert.Contains(_page.All(), m => Data(m, "msg") == "Xray: smart config built");
-                var stats = await _page.WaitFor(m => Data(m, "type") == "session-stats", 10);
+                Assert.Contains(_page.Messages, m => Data(m, "msg") == "Xray: smart config built");
+                var stats = await _page.WaitForAsync(m => Data(m, "type") == "session-stats", 10000);
                 Assert.True((long)stats["data"]!["totalRx"]! > 0); // the geo-IP probes' bytes
 
                 File.Delete(files[2]);
                 _page.Clear();
                 Assert.True(await Connect(PortOf(server)));
-                Assert.Contains(_page.All(), m => Data(m, "msg").Contains("Starting in global mode"));
+                Assert.Contains(_page.Messages, m => Data(m, "msg").Contains("Starting in global mode"));
             }
             finally
             {
@@ -184,11 +166,11 @@ namespace jalvitix.Tests
                 _vpn.SetGeoIpEndpoint($"https://127.0.0.1:{PortOf(l)}/ip"); // starts the first fetch
                 await Task.WhenAll(_vpn.SendConnectionInfoAsync(), _vpn.SendConnectionInfoAsync());
                 await Task.Delay(2500);
-                var infos = _page.All().Where(m => Data(m, "type") == "connection-info").ToArray();
+                var infos = _page.Messages.Where(m => Data(m, "type") == "connection-info").ToArray();
                 Assert.Equal(2, infos.Length);
                 Assert.All(infos, m => Assert.NotEqual("", Data(m, "error")));
                 await _vpn.SendConnectionInfoAsync();
-                Assert.Equal(3, _page.All().Count(m => Data(m, "type") == "connection-info"));
+                Assert.Equal(3, _page.Messages.Count(m => Data(m, "type") == "connection-info"));
             }
             finally { l.Stop(); }
         }
@@ -203,7 +185,7 @@ namespace jalvitix.Tests
                 for (var i = 0; i < 100 && LibXrayWrapper.GetXrayStats("vpn").rx != rx; i++) await Task.Delay(20);
                 _vpn.UpdateSessionStats();
             }
-            long Last(string key) => (long)_page.All().Last(m => Data(m, "type") == "session-stats")["data"]![key]!;
+            long Last(string key) => (long)_page.Messages.Last(m => Data(m, "type") == "session-stats")["data"]![key]!;
             try
             {
                 Assert.True(LibXrayWrapper.RunXrayFromJSON(_vpn.DatDir!, config, "vpn").success);
@@ -238,14 +220,14 @@ namespace jalvitix.Tests
                 foreach (var field in new[] { "_xrayRunning", "_activeBalancerMode" })
                     typeof(VpnService).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_vpn, true);
                 await _vpn.CheckBalancerRecoveryAsync();
-                Assert.DoesNotContain(_page.All(), m => rebuilt(m));
+                Assert.DoesNotContain(_page.Messages, m => rebuilt(m));
 
                 server.Stop();
                 await _vpn.CheckBalancerRecoveryAsync();
-                Assert.True((bool)(await _page.WaitFor(rebuilt, 5))["data"]!["balancer"]!);
+                Assert.True((bool)(await _page.WaitForAsync(rebuilt, 5000))["data"]!["balancer"]!);
                 Assert.True(_vpn.IsConnected);
                 await _vpn.CheckBalancerRecoveryAsync();
-                Assert.Single(_page.All(), m => rebuilt(m));
+                Assert.Single(_page.Messages, m => rebuilt(m));
             }
             finally { server.Stop(); await _vpn.StopAsync(); }
         }

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using jalvitix.Backend;
-using jalvitix.Core;
 using jalvitix.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -17,7 +16,7 @@ namespace jalvitix.Tests
     public class XrayUpdateServiceTests : IDisposable
     {
         private readonly BackendServer _backend = new();
-        private readonly Page _page = new();
+        private readonly RecordingMessenger _page = new();
         private readonly VpnService _vpn = new();
         private readonly XrayUpdateService _updater = new();
         private readonly AndroidBridgeService _bridge;
@@ -173,29 +172,6 @@ namespace jalvitix.Tests
         {
             _backend.ReleaseTag = tag;
             Assert.Equal(newer, await _updater.CheckForUpdatesAsync());
-        }
-
-        /// <summary>Records what goes to the page, as JSON.</summary>
-        private sealed class Page : IWebViewMessenger
-        {
-            private readonly List<JObject> _messages = new();
-
-            public void SendToWeb(object message) { lock (_messages) _messages.Add(JObject.FromObject(message)); }
-
-            public void SendToWeb(string target, object data) =>
-                SendToWeb(new JObject { ["target"] = target, ["data"] = JToken.FromObject(data) });
-
-            public List<JObject> Messages { get { lock (_messages) return _messages.ToList(); } }
-
-            public void Clear() { lock (_messages) _messages.Clear(); }
-
-            public JObject WaitFor(Func<JObject, bool> match)
-            {
-                JObject? found = null;
-                if (!SpinWait.SpinUntil(() => (found = Messages.FirstOrDefault(match)) != null, 15000))
-                    throw new TimeoutException("No matching message; got: " + string.Join("\n", Messages));
-                return found!;
-            }
         }
 
         private sealed class TraceLines : System.Diagnostics.TraceListener
