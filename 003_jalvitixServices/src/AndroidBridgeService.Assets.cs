@@ -43,7 +43,7 @@ namespace jalvitix.Services
         /// </summary>
         private async Task<bool> DownloadAssetsAsync(object? data)
         {
-            var urls = data as JObject ?? (data is string text ? JObject.Parse(text) : null);
+            var urls = data as JObject ?? (data is JValue { Value: string text } ? JObject.Parse(text) : null);
             var datDir = _vpnService.DatDir;
             if (urls == null || string.IsNullOrEmpty(datDir)) return false;
 

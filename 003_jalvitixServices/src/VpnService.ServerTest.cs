@@ -142,13 +142,14 @@ namespace jalvitix.Services
                 unifiedStarted = ok;
                 if (ok)
                 {
+                    var state = new ServerTestState { Service = this, cancellationToken = ct, probeUrl = probeUrl, output = output };
                     foreach (var (id, message) in failed)
                     {
                         output.AddResult(id, CreateServerTestResultWithMetadata(-1L, message, id));
+                        state.queuedReports = [.. state.queuedReports, (id, -1L)];
                     }
 
                     await Task.Delay(ServerTestWarmupMs, ct).ConfigureAwait(false);
-                    var state = new ServerTestState { Service = this, cancellationToken = ct, probeUrl = probeUrl, output = output };
                     await Task.WhenAll(tags.Select(state.RunServerTest)).WaitAsync(ct).ConfigureAwait(false);
                     state.okLatencies.Sort();
                     CrashLogger.LogInfo($"Unified server test: {state.okLatencies.Count}/{tags.Count} ok, p50={state.GetLatencyPercentile(50)}ms, p95={state.GetLatencyPercentile(95)}ms", "VpnService");

@@ -95,30 +95,31 @@ namespace jalvitix.Tests
         {
             _vpn.SetJalvitixKey("k-123");
             _vpn.SetServerDescriptors(new[] { new ServerDescriptor { Id = "a", Link = "trojan://pw@127.0.0.1:1" } });
-            var frames = RunToEnd(Server("a", Listen()), Server("b", Listen()), Server("dead", DeadPort()));
+            var frames = RunToEnd(Server("a", Listen()), Server("b", Listen()), Server("dead", DeadPort()),
+                new { key = "bad", name = "Name bad", link = "wireguard://x" });
 
             Assert.Equal("testing", (string?)frames[0]["status"]);
             Assert.Equal(1, frames.Select(f => (long)f["test_run_id"]!).Distinct().Count());
             Assert.Single(frames, f => (bool?)f["finished"] == true);
             Assert.Equal(100, (int?)frames.Last()["progress"]);
             var results = Results(frames);
-            Assert.Equal(new[] { "a", "b", "dead" }, results.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "a", "b", "bad", "dead" }, results.Keys.OrderBy(k => k));
             foreach (var id in new[] { "a", "b" })
             {
                 Assert.True((long)results[id]["latency"]! >= 0);
                 Assert.Equal("Name " + id, (string?)results[id]["name"]);
             }
-            Assert.Equal(-1, (long)results["dead"]["latency"]!);
+            Assert.All(new[] { "bad", "dead" }, id => Assert.Equal(-1, (long)results[id]["latency"]!));
             Assert.False(string.IsNullOrEmpty((string?)results["dead"]["error"]));
             Assert.Equal((long)results["a"]["latency"]!, _vpn.GetServerDescriptorsSnapshot()[0].Ping);
             Assert.False(LibXrayWrapper.GetXrayState("unified"));
             Assert.Empty(LeftoverConfigs());
 
-            WaitFor(() => { lock (_backend.Reports) return _backend.Reports.Count == 3; }, 5000);
+            WaitFor(() => { lock (_backend.Reports) return _backend.Reports.Count == 4; }, 5000);
             lock (_backend.Reports)
             {
                 Assert.All(_backend.Reports, r => Assert.Equal("k-123", (string?)r["key"]));
-                Assert.Equal(-1, (long)_backend.Reports.Single(r => (string?)r["server_id"] == "dead")["latency"]!);
+                Assert.All(new[] { "bad", "dead" }, id => Assert.Equal(-1, (long)_backend.Reports.Single(r => (string?)r["server_id"] == id)["latency"]!));
             }
         }
 

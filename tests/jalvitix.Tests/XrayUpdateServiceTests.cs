@@ -60,7 +60,10 @@ namespace jalvitix.Tests
         [Fact]
         public void InstallUnpacksCoreAndGeoFilesAndReportsInstalled()
         {
-            var complete = Send("install-xray", "core-install-complete");
+            // A download-assets sent alongside writes the same geo files at the same time.
+            _bridge.HandleMessage("{\"action\":\"install-xray\"}");
+            var complete = Send("download-assets", "core-install-complete",
+                new JObject { ["geoip"] = _backend.Url + "/geo/geoip.dat", ["geosite"] = _backend.Url + "/geo/geosite.dat" });
             Assert.True((bool)complete["installed"]!);
             Assert.Equal("Instalado com sucesso", (string?)complete["detail"]);
 
@@ -99,7 +102,8 @@ namespace jalvitix.Tests
             _bridge.HandleMessage(new JObject
             {
                 ["action"] = "download-assets",
-                ["data"] = new JObject { ["geoip"] = _backend.Url + "/geo/small.dat", ["geosite"] = _backend.Url + "/geo/geosite.dat" }
+                // The page may send the urls as a JSON string.
+                ["data"] = new JObject { ["geoip"] = _backend.Url + "/geo/small.dat", ["geosite"] = _backend.Url + "/geo/geosite.dat" }.ToString()
             }.ToString());
 
             // OnAssetsUpdated clears the smart signature once the downloads are done.
