@@ -24,7 +24,7 @@ public partial class App : Application
     private const string DeepLinkPipePrefix = "DEEPLINK|";
     private readonly Queue<string> _pendingDeepLinks = new();
     private MainWindow? _mainWindow;
-    private static bool _cleanupDone;
+    private static int _cleanupDone;
     private static bool _ownsMutex;
     private static ConsoleCtrlDelegate? _consoleCtrlHandler;
     private const int CTRL_C_EVENT = 0;
@@ -196,8 +196,7 @@ public partial class App : Application
         // This runs from ProcessExit, the console control handler, SessionEnding and OnExit, often
         // more than once for the same shutdown. The flag makes sure the cleanup steps run only
         // once.
-        if (_cleanupDone) return;
-        _cleanupDone = true;
+        if (Interlocked.Exchange(ref _cleanupDone, 1) == 1) return;
 
         Trace.WriteLine("[App] Emergency cleanup started");
 

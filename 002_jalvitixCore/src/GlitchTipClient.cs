@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -41,10 +42,11 @@ namespace jalvitix.Core
                 
                 var uri = new Uri(dsn);
                 _publicKey = uri.UserInfo;
-                // The project id is everything after the first slash of the path, so a DSN with
-                // extra path segments yields an id containing slashes.
-                _projectId = uri.AbsolutePath.TrimStart('/');
-                _storeUrl = $"{uri.Scheme}://{uri.Authority}/api/{_projectId}/store/";
+                // The project id is the last path segment; any path before it prefixes the api
+                // segment of the store URL.
+                var pathPrefix = uri.AbsolutePath[..uri.AbsolutePath.LastIndexOf('/')];
+                _projectId = uri.AbsolutePath[(pathPrefix.Length + 1)..];
+                _storeUrl = $"{uri.Scheme}://{uri.Authority}{pathPrefix}/api/{_projectId}/store/";
                 
                 Trace.WriteLine($"[GlitchTip] Initialized: StoreURL={_storeUrl}, ProjectId={_projectId}");
             }
@@ -234,7 +236,7 @@ namespace jalvitix.Core
             var eventData = new Dictionary<string, object>
             {
                 ["event_id"] = eventId,
-                ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
                 ["platform"] = "csharp",
                 ["sdk"] = new Dictionary<string, object>
                 {
@@ -281,7 +283,7 @@ namespace jalvitix.Core
                 
                 Trace.WriteLine($"[GlitchTip] Sending event {eventId}");
                 
-                var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Post, _storeUrl);
+                using var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Post, _storeUrl);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 
                 var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -292,7 +294,7 @@ namespace jalvitix.Core
                 
                 // The shared HttpClient keeps its default timeout, so a slow server delays the
                 // caller by up to that long.
-                var response = await _httpClient.SendAsync(request);
+                using var response = await _httpClient.SendAsync(request);
                 
                 if (response.IsSuccessStatusCode)
                 {

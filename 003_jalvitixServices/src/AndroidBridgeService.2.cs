@@ -98,8 +98,8 @@ namespace jalvitix.Services
                     System.Diagnostics.Trace.WriteLine($"[AndroidBridgeService] Data serialized (length: {json?.Length ?? 0})");
                     CrashLogger.LogInfo($"Data serialized (length: {json?.Length ?? 0})", "AndroidBridgeService");
 
-                    // Parse with JsonConvert.DeserializeObject<JObject>
-                    var dataObj = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(json);
+                    // Parse with JsonConvert.DeserializeObject; a string payload gives no JObject
+                    var dataObj = JsonConvert.DeserializeObject(json) as Newtonsoft.Json.Linq.JObject;
                     if (dataObj != null)
                     {
                         link = dataObj["link"]?.ToString() ?? dataObj["Link"]?.ToString();
@@ -139,7 +139,7 @@ namespace jalvitix.Services
                     }
 
                     // A plain string payload is taken as the link itself.
-                    if (string.IsNullOrWhiteSpace(link) && data is string str)
+                    if (string.IsNullOrWhiteSpace(link) && data is JValue { Value: string str })
                     {
                         link = str;
                         System.Diagnostics.Trace.WriteLine($"[AndroidBridgeService] Got link as string");

@@ -174,7 +174,7 @@ public sealed class NodeManager
         _activeIndex = 0;
         _activeUrl = DefaultMirrors[0];
         SaveMirrors();
-        return (_activeUrl, 0);
+        return (_activeUrl, _activeIndex + 1);
     }
 
     /// <summary>

@@ -457,11 +457,12 @@ namespace jalvitix.Services
 
                 CrashLogger.LogInfo($"Calling RunXrayFromJSON: datDir={_datDir}", "VpnService");
                 // Runs on the thread pool with a 10 s limit. After a timeout the native call is
-                // not cancelled and may still finish in the background.
+                // not cancelled; a core that still starts in the background is stopped again.
                 var runTask = Task.Run(() => LibXrayWrapper.RunXrayFromJSON(_datDir, config, "vpn"));
                 var timeoutTask = Task.Delay(10000);
                 if (await Task.WhenAny(runTask, timeoutTask) == timeoutTask)
                 {
+                    _ = runTask.ContinueWith(t => { if (t.Result.success) LibXrayWrapper.StopXray("vpn"); }, TaskContinuationOptions.OnlyOnRanToCompletion);
                     var timeoutMsg = "Xray start timeout (10s). The operation is taking too long.";
                     Log($"Xray: start error: {timeoutMsg}");
                     CrashLogger.LogError(timeoutMsg, "VpnService");

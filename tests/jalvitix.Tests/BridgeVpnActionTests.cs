@@ -82,6 +82,11 @@ namespace jalvitix.Tests
             Assert.Equal("srv-b", (string?)used["id"]);
             Assert.Equal("Server B", _vpn.CurrentServerName);
 
+            // The page may send the link itself as the data.
+            Vpn("switch", Link("c"));
+            used = await WaitFor(() => _configsUsed.Skip(2).FirstOrDefault());
+            Assert.Equal(Link("c"), (string?)used["link"]);
+
             Vpn("get_status");
             await WaitForMessage("NativeApp", m => JToken.DeepEquals(m, Status("connected")), 2000);
 
