@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -7,6 +8,26 @@ namespace jalvitix.Services
 {
     public partial class AndroidBridgeService
     {
+        async Task DownloadAssetsAndNotifyAsync(dynamic data)
+        {
+            try
+            {
+                // Because data is dynamic, the awaited result converts to bool at run time; a
+                // non-bool result throws and lands in the catch below.
+                if (await DownloadAssetsAsync(data))
+                {
+                    _vpnService.OnAssetsUpdated();
+                }
+            }
+            catch (Exception ex)
+            {
+                // Failures are traced and logged here, never rethrown, so callers carry on after
+                // any error.
+                System.Diagnostics.Trace.WriteLine("[AndroidBridgeService] DownloadAssetsAsync error: " + ex.Message);
+                CrashLogger.LogException(ex, "AndroidBridgeService.DownloadAssetsAsync");
+            }
+        }
+
         /// <summary>
         /// Puts the geo files bundled with the installed package of that tag into the VPN's data
         /// folder, each validated against MinGeoFileSize. Returns the folder, or null when none
