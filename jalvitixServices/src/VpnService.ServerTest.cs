@@ -22,7 +22,7 @@ namespace jalvitix.Services
             public VpnService Service = null!;
             public CancellationToken cancellationToken;
             public List<long> okLatencies = new();
-            public ValueTuple<string, long>[] queuedReports = Array.Empty<ValueTuple<string, long>>();
+            public (string ServerId, long Latency)[] queuedReports = Array.Empty<(string, long)>();
             public string? probeUrl;
             // Buffers results and sends them to the page in frames.
             public BatchTestState output = null!;
@@ -31,10 +31,10 @@ namespace jalvitix.Services
             /// Pings one server through its inbound of the unified instance; s is (server id,
             /// inbound tag). The result goes to the page and a report is queued.
             /// </summary>
-            private async Task TestServerAsync2(ValueTuple<string, string> s)
+            private async Task TestServerAsync((string Id, string Tag) s)
             {
                 var (ok, latency, error) = await Task.Run(() =>
-                    LibXrayWrapper.PingProxy(s.Item2, ServerTestConnectTimeoutSeconds, probeUrl)).ConfigureAwait(false);
+                    LibXrayWrapper.PingProxy(s.Tag, ServerTestConnectTimeoutSeconds, probeUrl)).ConfigureAwait(false);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (!ok || latency < 0)
                 {
@@ -47,14 +47,14 @@ namespace jalvitix.Services
                     {
                         okLatencies.Add(latency);
                     }
-                    queuedReports = [.. queuedReports, (s.Item1, latency)];
+                    queuedReports = [.. queuedReports, (s.Id, latency)];
                 }
 
                 if (latency >= 0)
                 {
-                    Service.UpdateServerDescriptorPing(s.Item1, latency);
+                    Service.UpdateServerDescriptorPing(s.Id, latency);
                 }
-                output.AddResult(s.Item1, Service.CreateServerTestResultWithMetadata(latency, latency >= 0 ? null : error ?? "Test failed", s.Item1));
+                output.AddResult(s.Id, Service.CreateServerTestResultWithMetadata(latency, latency >= 0 ? null : error ?? "Test failed", s.Id));
             }
         }
 

@@ -20,12 +20,12 @@ namespace jalvitix.Services
         private sealed partial class ServerTestState
         {
             /// <summary>
-            /// Runs the test for one (key, link) pair; the returned task is what the caller awaits
+            /// Runs the test for one (server id, inbound tag) pair; the returned task is what the caller awaits
             /// or collects.
             /// </summary>
-            internal Task RunServerTest(ValueTuple<string, string> s)
+            internal Task RunServerTest((string Id, string Tag) s)
             {
-                return TestServerAsync2(s);
+                return TestServerAsync(s);
             }
 
             /// <summary>
@@ -55,10 +55,6 @@ namespace jalvitix.Services
             public string? userIpSnapshot;
             public ServerTestState testState;
 
-            public ReportFlushState()
-            {
-            }
-
             /// <summary>
             /// Sends every queued report with at most four sends in flight, then logs the count and
             /// the elapsed time. The semaphore is owned here and disposed when the flush ends.
@@ -76,7 +72,7 @@ namespace jalvitix.Services
                 {
                     // Select is lazy, so no send starts until Task.WhenAll enumerates the
                     // sequence.
-                    IEnumerable<Task> source = testState.queuedReports.Select((ValueTuple<string, long> r) => reportContext.SendReportAsync(r));
+                    IEnumerable<Task> source = testState.queuedReports.Select(reportContext.SendReportAsync);
 
                     try
                     {
@@ -111,16 +107,12 @@ namespace jalvitix.Services
 
             public ReportFlushState flushState;
 
-            public ReportSendState()
-            {
-            }
-
             /// <summary>
             /// Waits on the shared semaphore using the test's token, so cancelled sends never take
             /// a slot. Failures of a single report are swallowed so they do not fail the whole
             /// flush.
             /// </summary>
-            internal async Task SendReportAsync(ValueTuple<string, long> report)
+            internal async Task SendReportAsync((string ServerId, long Latency) report)
             {
                 await reportSemaphore.WaitAsync(flushState.testState.cancellationToken).ConfigureAwait(false);
                 try
@@ -128,7 +120,7 @@ namespace jalvitix.Services
                     try
                     {
                         await flushState.testState.Service.ReportServerTestResultAsync(flushState.reportKeySnapshot!,
-                            report.Item1, report.Item2, flushState.userIpSnapshot).ConfigureAwait(false);
+                            report.ServerId, report.Latency, flushState.userIpSnapshot).ConfigureAwait(false);
                     }
                     catch
                     {
@@ -156,10 +148,6 @@ namespace jalvitix.Services
             public int resultsBatchSize;
             public SemaphoreSlim semaphore;
 
-            public BatchTestState()
-            {
-            }
-
             /// <summary>
             /// Hands any leftover results to the UI without a status or progress value. It copies
             /// and then clears the buffer under the lock so results added concurrently are neither
@@ -174,9 +162,9 @@ namespace jalvitix.Services
                         return;
                     }
 
-                    Dictionary<string, object> obj = new Dictionary<string, object>(pending, StringComparer.Ordinal);
+                    Dictionary<string, object> results = new Dictionary<string, object>(pending, StringComparer.Ordinal);
                     pending.Clear();
-                    vpnService.SendServerTestResults(obj, append: false, final: false, null, null);
+                    vpnService.SendServerTestResults(results, append: false, final: false, null, null);
                 }
             }
 
@@ -203,9 +191,9 @@ namespace jalvitix.Services
                         return;
                     }
 
-                    Dictionary<string, object> obj = new Dictionary<string, object>(pending, StringComparer.Ordinal);
+                    Dictionary<string, object> results = new Dictionary<string, object>(pending, StringComparer.Ordinal);
                     pending.Clear();
-                    vpnService.SendServerTestResults(obj, append: false, final: false, "testing", progress);
+                    vpnService.SendServerTestResults(results, append: false, final: false, "testing", progress);
                 }
             }
 
@@ -213,17 +201,13 @@ namespace jalvitix.Services
             /// One server test bounded by the shared semaphore. The cancellation check after
             /// acquiring a slot stops tests that were queued before cancellation from starting.
             /// </summary>
-            internal async Task TestServerInBatch(ValueTuple<string, string, int> serverInfo)
+            internal async Task TestServerInBatch((string Key, string Link, int Port) serverInfo)
             {
                 await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var valueTuple = await vpnService.TestSingleServerAsync(serverInfo.Item1, serverInfo.Item2, domain, serverInfo.Item3, cancellationToken).ConfigureAwait(false);
-                    string serverName = valueTuple.Item1;
-                    string serverId = valueTuple.Item2;
-                    long latency = valueTuple.Item3;
-                    string error = valueTuple.Item4;
+                    var (serverName, serverId, latency, error) = await vpnService.TestSingleServerAsync(serverInfo.Key, serverInfo.Link, domain, serverInfo.Port, cancellationToken).ConfigureAwait(false);
                     // Results are keyed by the server id when one exists, otherwise by the server
                     // name.
                     string resultKey = (!string.IsNullOrEmpty(serverId) ? serverId : serverName);
