@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
 using jalvitix.Core;
+using jalvitix.Core.Models;
 
 namespace jalvitix.Services
 {
@@ -336,7 +337,7 @@ namespace jalvitix.Services
 
                 bool isFallbackMode = false;
                 bool smartConnectionEnabled = false;
-                IReadOnlyList<jalvitix.Core.Models.ServerDescriptor> activeServerDescriptors = Array.Empty<jalvitix.Core.Models.ServerDescriptor>();
+                IReadOnlyList<ServerDescriptor> activeServerDescriptors = Array.Empty<ServerDescriptor>();
                 bool activeBalancerMode = false;
                 _activeBalancerMode = false;
                 string? smartTemplate;
@@ -523,12 +524,12 @@ namespace jalvitix.Services
                         {
                             // If this retry also fails, it throws here with the proxy-fallback
                             // error, not the original TUN error.
-                            var (success2, xrayError2) = await Task.Run(() => LibXrayWrapper.RunXrayFromJSON(_datDir, proxyOnlyConfig, "vpn"));
-                            if (success2)
+                            var (proxyOnlySuccess, proxyOnlyError) = await Task.Run(() => LibXrayWrapper.RunXrayFromJSON(_datDir, proxyOnlyConfig, "vpn"));
+                            if (proxyOnlySuccess)
                             {
-                                // _xrayRunning is set here because the check at 487 skips it
-                                // whenever usedProxyFallback is true; moving either line leaves
-                                // the flag unset.
+                                // _xrayRunning is set here because the check after this block
+                                // skips it whenever usedProxyFallback is true; moving either line
+                                // leaves the flag unset.
                                 _xrayRunning = true;
                                 usedProxyFallback = true;
                                 success = true; // mark as running
@@ -537,7 +538,7 @@ namespace jalvitix.Services
                             }
                             else
                             {
-                                var errorMsg = $"Failed to start Xray (proxy fallback): {xrayError2 ?? "Unknown error"}";
+                                var errorMsg = $"Failed to start Xray (proxy fallback): {proxyOnlyError ?? "Unknown error"}";
                                 Log($"Xray: start error: {errorMsg}");
                                 CrashLogger.LogCriticalException(new Exception(errorMsg), "VpnService.StartAsync");
                                 throw new Exception(errorMsg);
@@ -653,8 +654,8 @@ namespace jalvitix.Services
                     }
                 });
                 
-                // Waits ServerTestFlushIntervalMs before the system proxy is changed.
-                await Task.Delay(ServerTestFlushIntervalMs);
+                // A 700 ms pause before the system proxy is changed.
+                await Task.Delay(700);
                 
                 // Both branches set the system proxy; the proxy-only branch also raises
                 // AdminRequiredForTun so the UI can say TUN needs admin rights. A failure in
