@@ -283,7 +283,7 @@ namespace jalvitix.Core
                 
                 Trace.WriteLine($"[GlitchTip] Sending event {eventId}");
                 
-                using var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Post, _storeUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, _storeUrl);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 
                 var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();

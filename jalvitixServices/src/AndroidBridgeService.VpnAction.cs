@@ -99,7 +99,7 @@ namespace jalvitix.Services
                     CrashLogger.LogInfo($"Data serialized (length: {json?.Length ?? 0})", "AndroidBridgeService");
 
                     // Parse with JsonConvert.DeserializeObject; a string payload gives no JObject
-                    var dataObj = JsonConvert.DeserializeObject(json) as Newtonsoft.Json.Linq.JObject;
+                    var dataObj = JsonConvert.DeserializeObject(json) as JObject;
                     if (dataObj != null)
                     {
                         link = dataObj["link"]?.ToString() ?? dataObj["Link"]?.ToString();
@@ -171,7 +171,7 @@ namespace jalvitix.Services
             try
             {
                 var json = JsonConvert.SerializeObject(data);
-                var dataObj = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(json);
+                var dataObj = JsonConvert.DeserializeObject<JObject>(json);
                 serverNameFromData = dataObj?["name"]?.ToString() ?? dataObj?["Name"]?.ToString();
                 // The first key present wins, in the order id, Id, server_id, ServerId.
                 serverIdFromData = dataObj?["id"]?.ToString() ?? dataObj?["Id"]?.ToString() ?? dataObj?["server_id"]?.ToString() ?? dataObj?["ServerId"]?.ToString();
@@ -202,8 +202,6 @@ namespace jalvitix.Services
             var cleanedLink = link.Trim();
 
             // Start VPN in the background
-            var linkToSave = cleanedLink;
-            var serverIdToSave = serverIdFromData;
             // Fire-and-forget so the message handler returns before the tunnel is up. Failures
             // therefore never reach the caller; they are logged and reported to the page as an
             // "error" status from inside this task.
@@ -215,7 +213,7 @@ namespace jalvitix.Services
                     await _vpnService.StartAsync(cleanedLink);
 
                     // Return the VPN configuration JSON (link and id) so the web side can save it
-                    var vpnConfigJson = JsonConvert.SerializeObject(new { link = linkToSave, id = serverIdToSave });
+                    var vpnConfigJson = JsonConvert.SerializeObject(new { link = cleanedLink, id = serverIdFromData });
 
                     // Raised only after StartAsync completes without throwing, so the page is told
                     // to save a configuration only once it was actually used.

@@ -336,9 +336,7 @@ namespace jalvitix.Services
                     // optimized as true, because the battery state is not queried.
                     _messenger.SendToWeb(new
                     {
-                        type = payload.Action == "check-battery"
-                            ? "battery-status"
-                            : "battery-status",
+                        type = "battery-status",
                         optimized = true,
                         detail = "Controle de bateria Android delegado ao sistema."
                     });

@@ -200,13 +200,13 @@ public static class LibXrayWrapper
                 CrashLogger.LogCriticalException(aveEx, "LibXrayWrapper.RunXrayFromJSON - " + error);
                 return (false, error);
             }
-            catch (System.Runtime.InteropServices.SEHException sehEx)
+            catch (SEHException sehEx)
             {
                 var error = "Structured exception in DLL call - possible crash in native code";
                 CrashLogger.LogCriticalException(sehEx, "LibXrayWrapper.RunXrayFromJSON - " + error);
                 return (false, error);
             }
-            catch (Exception ex) when (ex.GetType().Name == "SEHException" || ex is System.Runtime.InteropServices.ExternalException)
+            catch (Exception ex) when (ex.GetType().Name == "SEHException" || ex is ExternalException)
             {
                 var error = "Native exception in DLL call: " + ex.GetType().Name;
                 CrashLogger.LogCriticalException(ex, "LibXrayWrapper.RunXrayFromJSON - " + error);

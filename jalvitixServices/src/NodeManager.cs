@@ -51,8 +51,7 @@ public sealed class NodeManager
         {
             Timeout = TimeSpan.FromSeconds(10)
         };
-        var userAgent = GetUserAgent();
-        _client.DefaultRequestHeaders.Add("User-Agent", userAgent);
+        _client.DefaultRequestHeaders.Add("User-Agent", GetUserAgent());
         LoadMirrors();
     }
     

@@ -104,8 +104,7 @@ namespace jalvitix.Services
             // and has a 5 s timeout.
             var handler = new HttpClientHandler { UseProxy = false };
             var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
-            var userAgent = GetUserAgent();
-            client.DefaultRequestHeaders.Add("User-Agent", userAgent);
+            client.DefaultRequestHeaders.Add("User-Agent", GetUserAgent());
             return client;
         }
 
@@ -611,8 +610,7 @@ namespace jalvitix.Services
 
         private string GetAppDataPath()
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "landedex", "jalvitix", "res");
-            return dir;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "landedex", "jalvitix", "res");
         }
 
         public bool IsSmartConnectionEnabled()

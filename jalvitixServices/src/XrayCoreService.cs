@@ -41,8 +41,8 @@ namespace jalvitix.Services
             if (path != null) return Task.FromResult<string?>(path);
 
             // 3. Walk ancestor directories for dev/source builds
-            var path2 = FindDevXrayPath(appDir, archFolder);
-            if (path2 != null) return Task.FromResult<string?>(path2);
+            path = FindDevXrayPath(appDir, archFolder);
+            if (path != null) return Task.FromResult<string?>(path);
 
             // Null means no core was found in any of the three locations. Callers treat a null or
             // empty path as missing.

@@ -33,9 +33,8 @@ namespace jalvitix.Services
             };
             
             // Set User-Agent with version and OS info
-            var userAgent = GetUserAgent();
             // The GitHub API rejects requests that have no User-Agent header.
-            _httpClient.DefaultRequestHeaders.Add("User-Agent", userAgent);
+            _httpClient.DefaultRequestHeaders.Add("User-Agent", GetUserAgent());
         }
 
         /// <summary>
