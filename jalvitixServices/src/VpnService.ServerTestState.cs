@@ -20,8 +20,8 @@ namespace jalvitix.Services
         private sealed partial class ServerTestState
         {
             /// <summary>
-            /// Runs the test for one (server id, inbound tag) pair; the returned task is what the caller awaits
-            /// or collects.
+            /// Runs the test for one (server id, inbound tag) pair; the returned task is what the
+            /// caller awaits or collects.
             /// </summary>
             internal Task RunServerTest((string Id, string Tag) s)
             {
